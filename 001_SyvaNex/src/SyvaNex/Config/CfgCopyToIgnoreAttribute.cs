@@ -1,0 +1,7 @@
+namespace SyvaNex.Config
+{
+    /// <summary>
+    /// Empty marker type.
+    /// </summary>
+    public class CfgCopyToIgnoreAttribute { }
+}

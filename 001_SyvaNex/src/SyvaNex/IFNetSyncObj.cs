@@ -1,0 +1,14 @@
+namespace SyvaNex
+{
+    public interface IFNetSyncObj : IDisposableEx
+    {
+        /// <summary>
+        /// Identifier for a network-synced object.
+        /// </summary>
+        uint Uid
+        {
+            get;
+            set;
+        }
+    }
+}

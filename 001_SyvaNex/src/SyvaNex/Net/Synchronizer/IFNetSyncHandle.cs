@@ -1,0 +1,7 @@
+namespace SyvaNex.Net.Synchronizer
+{
+    /// <summary>
+    /// Empty marker type.
+    /// </summary>
+    public class IFNetSyncHandle { }
+}

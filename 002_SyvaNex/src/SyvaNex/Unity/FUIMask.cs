@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace SyvaNex.Unity
+{
+    public class FUIMask : MonoBehaviour
+    {
+        void Awake()
+        {
+        }
+    }
+}
