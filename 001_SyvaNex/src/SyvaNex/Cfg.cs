@@ -466,9 +466,11 @@ namespace SyvaNex
             CallbackBool<FieldT> checkHandler)
         {
             // Returns the first row in dictionary order whose field passes checkHandler, or 0 when
-            // none does. Get throws for any visited row where that field was never written.
+            // none does. Row 0, the field-count row, is skipped. Get throws for any visited row
+            // where that field was never written.
             foreach (var value in mCfgIndexer[cfg])
             {
+                if (value.Key == 0) continue;
                 var checkData = Get<FieldT>(cfg, field, value.Key);
                 if (checkHandler(checkData)) return value.Key;
             }
@@ -488,6 +490,7 @@ namespace SyvaNex
         {
             foreach (var value in mCfgIndexer[cfg])
             {
+                if (value.Key == 0) continue;
                 var checkData1 = Get<FieldT1>(cfg, field1, value.Key);
                 var checkData2 = Get<FieldT2>(cfg, field2, value.Key);
                 if (checkHandler(checkData1, checkData2)) return value.Key;
@@ -508,6 +511,7 @@ namespace SyvaNex
         {
             foreach (var value in mCfgIndexer[cfg])
             {
+                if (value.Key == 0) continue;
                 var checkData1 = Get<FieldT1>(cfg, field1, value.Key);
                 var checkData2 = Get<FieldT2>(cfg, field2, value.Key);
                 var checkData3 = Get<FieldT3>(cfg, field3, value.Key);
@@ -531,6 +535,7 @@ namespace SyvaNex
             object[] datas = new object[fieldTypes.Length];
             foreach (var value in mCfgIndexer[cfg])
             {
+                if (value.Key == 0) continue;
                 for (int i = 0; i < datas.Length; i++)
                 {
                     datas[i] = Get(fieldTypes[i], cfg, fields[i], value.Key);

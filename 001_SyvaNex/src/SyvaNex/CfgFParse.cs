@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using SyvaNex;
@@ -17,7 +18,59 @@ namespace SyvaNex
         {
             // Throws when cfgIndex is already registered in Cfg.
             if (Cfg.Contains(cfgIndex)) throw new Exception($"config {cfgIndex}|{fieldsEnumType.Name} already exists");
+
+            // Tab-separated: line 1 the field names, line 2 each column's type name, then one row a
+            // line. A column's field index is its enum value; the member with value 0 is the sid.
+            string[] lines = txt.Replace("\r", "").Split('\n');
+            string[] names = lines[0].Split('\t');
+            string[] typeNames = lines[1].Split('\t');
+            byte[] fields = names.Select(name => Convert.ToByte(Enum.Parse(fieldsEnumType, name))).ToArray();
+            int sidColumn = Array.IndexOf(fields, (byte)0);
+
+            Cfg.WriteCfgFieldCount(cfgIndex, (byte)Enum.GetValues(fieldsEnumType).Length);
+            for (int i = 2; i < lines.Length; i++)
+            {
+                if (lines[i].IsNullOrEmpty()) continue;
+                string[] cells = lines[i].Split('\t');
+                uint sid = cells[sidColumn].ToUInt();
+                for (int j = 0; j < cells.Length; j++)
+                {
+                    // An empty cell is not written, so reads treat the field as missing.
+                    if (cells[j].IsNullOrEmpty()) continue;
+                    try
+                    {
+                        object value = sid;
+                        if (j != sidColumn)
+                        {
+                            // C# keywords and scalar types found by Runtime.GetType are converted
+                            // here; any other type name goes to parseCustomData.
+                            if (!KeywordTypes.TryGetValue(typeNames[j], out var type)) type = Runtime.GetType(typeNames[j]);
+                            if (type != null && typeof(IConvertible).IsAssignableFrom(type))
+                                value = CfgParseTool.Parse(cells[j], type);
+                            else
+                                value = parseCustomData(cells[j], new FieldInfo { Index = fields[j], TypeName = typeNames[j] });
+                        }
+                        if (value != null) Cfg.Write(cfgIndex, sid, fields[j], value);
+                    }
+                    catch (Exception e)
+                    {
+                        throw new Exception($"txt config parse error " +
+                            $"\ncfg:{fieldsEnumType}[{cfgIndex}]" +
+                            $"  sid:{sid}" +
+                            $"  field:{names[j]}[{fields[j]}],[{typeNames[j]}]" +
+                            $"  \nvalue:{cells[j]}\n\n{e}");
+                    }
+                }
+            }
+            Cfg.WriteFlush();
         }
+
+        static readonly Dictionary<string, Type> KeywordTypes = new Dictionary<string, Type>
+        {
+            { "int", typeof(int) }, { "uint", typeof(uint) }, { "short", typeof(short) }, { "ushort", typeof(ushort) },
+            { "byte", typeof(byte) }, { "long", typeof(long) }, { "float", typeof(float) }, { "double", typeof(double) },
+            { "bool", typeof(bool) }, { "string", typeof(string) },
+        };
     }
 
 }

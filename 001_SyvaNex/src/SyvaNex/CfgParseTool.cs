@@ -101,7 +101,7 @@ namespace SyvaNex
         /// arrive as List&lt;object&gt; and maps as Dictionary&lt;object, object&gt;. Null stays
         /// null.
         /// </summary>
-        static object Parse(object obj, Type fieldType)
+        internal static object Parse(object obj, Type fieldType)
         {
             if (obj == null) return null;
             // An object target takes the value's own type, so the value passes through without

@@ -79,7 +79,7 @@ namespace SyvaNex
                 {
                     using (FileStream fileInMemory = File.Open(path, FileMode.Open, FileAccess.Read))
                     {
-                        fs.Write(BitConverter.GetBytes((Int64)fileInMemory.Length), 0, 0);
+                        fs.Write(BitConverter.GetBytes((Int64)fileInMemory.Length), 0, 8);
                         encoder.Code(fileInMemory, fs, fileInMemory.Length, -1, null);
                     }
                 }

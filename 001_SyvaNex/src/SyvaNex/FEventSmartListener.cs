@@ -14,6 +14,7 @@ namespace SyvaNex
         {
             TrimTargetSmartList();
             target.AddEvent(type, handler, isUseOnce, level);
+            mListenerEventList.Add(new ListenerEventInfo { target = target, type = type, handler = handler });
         }
         public virtual void TrimTargetSmartList()
         {

@@ -219,7 +219,7 @@ namespace SyvaNex
             }
             else
             {
-                var isTimeout = mThreadTimeout != null && mThreadTimeout.IsAlive;
+                var isTimeout = Thread.CurrentThread == mThreadTimeout;
                 Close();
                 if (isTimeout)
                 {

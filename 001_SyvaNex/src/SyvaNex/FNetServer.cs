@@ -118,8 +118,6 @@ namespace SyvaNex
                     connClient.Sock.Close();
                 }
                 ClientConnDic.Clear();
-                ServerSocket.Shutdown( SocketShutdown.Both );
-                ServerSocket.Disconnect( false );
                 ServerSocket.Close();
                 ServerSocket = null;
             }

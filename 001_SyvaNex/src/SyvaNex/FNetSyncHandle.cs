@@ -107,7 +107,7 @@ namespace SyvaNex
         {
             try
             {
-                for( int i = 0; i < int.MaxValue && bytes.Pos <= bytes.Length; i ++ )
+                for( int i = 0; i < int.MaxValue && bytes.Pos < bytes.Length; i ++ )
                 {
                     uint id = (uint)bytes.ReadInteger();
                     FieldSyncInfo syncInfo;

@@ -54,6 +54,7 @@ namespace SyvaNex
                     IFNetSyncObj bindObj = IsNetSyncType( instType ) ? Runtime.Instance( instType ) as IFNetSyncObj : null;
                     if( bindObj != null ) {
                         //新对象
+                        bindObj.Uid = uid;
                         handle = new FNetSyncHandle( bindObj );
                         NetSyncHandles.Add( uid , handle );
                         List<uint> clientHandles;

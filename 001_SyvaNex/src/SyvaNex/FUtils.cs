@@ -367,7 +367,7 @@ namespace SyvaNex
         }
 
         public static bool TypeIsBuiltIn(Type t) { return t.Namespace == "System" || t.Namespace.StartsWith("System") || t.Module.ScopeName == "CommonLanguageRuntimeLibrary"; }
-        public static string ReplaceStrWithBindObj(object referenceTarget, string srcString, string pattern = @"\{\$.+?\}"/*如：{$value1}*/)
+        public static string ReplaceStrWithBindObj(object referenceTarget, string srcString, string pattern = @"\{\$(.+?)\}"/*如：{$value1}*/)
         {
             Type type = referenceTarget.GetType();
             string str = Regex.Replace(srcString, pattern, match =>
@@ -451,7 +451,7 @@ namespace SyvaNex
                         {
                             str.Append(StrFormat(o) + ", ");
                         }
-                        if (str.Length > 0) str.Remove(str.Length - 1, 1);//移除最后一个多余的
+                        if (str.Length > 0) str.Remove(str.Length - 3, 3);//移除最后一个多余的
                         result += "[" + str + "]";
                     }
                     else if (argType.IsGenericType && argType.GetGenericTypeDefinition().IsAssignableFrom(typeof(Dictionary<,>)))

@@ -53,7 +53,7 @@ namespace SyvaNex.Unity
         /// <param name="path">路径且不要包含后缀</param>
         /// <param name="call">回调</param>
         /// <param name="args">参数</param>
-        public static void Load(object refObj, string path, Callback<AssetCacheData, object[]> call, object[] args = null)
+        public static void Load(object refObj, string path, Callback<AssetCacheData, object[]> call, params object[] args)
         {
             // Only null, GameObject or IDisposableEx references are accepted. Those are the kinds
             // the cache can later tell are gone.
@@ -169,7 +169,7 @@ namespace SyvaNex.Unity
         {
             foreach (AssetCacheData cache in CacheDic.Values)
             {
-                if (cache.RefObjList.Contains(refObj) && (path.IsNullOrEmpty() || cache.RelativePath != path))
+                if (cache.RefObjList.Contains(refObj) && (path.IsNullOrEmpty() || cache.RelativePath == path))
                 {
                     return cache;
                 }
@@ -212,9 +212,11 @@ namespace SyvaNex.Unity
             // An unreferenced entry is disposed only after CacheTime seconds without use. For
             // example, last use at 10.0 with CacheTime 1 disposes on a check after 11.0.
             if (Time.time - LastUseTime > CacheTime)
+            {
                 Dispose();
-
-            return true;
+                return true;
+            }
+            return false;
         }
 
         public virtual void TrimRefList()
@@ -288,13 +290,13 @@ namespace SyvaNex.Unity
             //此资源有依赖，需先加载依赖对象
 
             FSyncCombiner combine = new FSyncCombiner();//依赖数量胜于Bundle数量
-            combine.AddEvent(FSyncCombiner.EEvent.Complete, (e) => LoadMainAsset());
+            combine.AddEvent(FSyncCombiner.EEvent.Finish, (e) => LoadMainAsset());
             foreach (string dep in bundleData.Deps)
             {
                 // Dependency loaders reference mAsset, so each dependency stays cached until this
                 // asset is disposed. They are not registered in LoaderDic.
                 AssetLoader depLoader = new AssetLoader { AssetRelativePath = dep, };
-                depLoader.DataList.Add(new AssetLoaderData { Call = OnLoadDepComplete, ObjRef = mAsset, Args = new object[] { } });
+                depLoader.DataList.Add(new AssetLoaderData { Call = OnLoadDepComplete, ObjRef = mAsset, Args = new object[] { combine.AddAsyncHandler() } });
                 depLoader.Init();
             }
         }
@@ -531,7 +533,7 @@ namespace SyvaNex.Unity
             string outPath = Path.Combine(Asset.UNCOMPRESS_DIR, path);
             string inPath = Path.Combine(Asset.UPDATE_RES_DIR, path);
             if (!File.Exists(inPath))
-                inPath = Path.Combine(Application.persistentDataPath, path);
+                inPath = Path.Combine(Asset.INTERNAL_DIR, path);
             FCompress.UncompressLZMA(inPath, outPath);
             DispatchEvent(EEvent.Progress, AssetUncompressAllEventParams.Create(Prog, inPath));
         }

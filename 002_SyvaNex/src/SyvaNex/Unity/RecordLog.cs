@@ -60,7 +60,7 @@ namespace SyvaNex.Unity
             if (!Directory.Exists(BaseDirectory))
                 Directory.CreateDirectory(BaseDirectory);
             else if (Directory.GetFiles(BaseDirectory).Length >= MaxLogCount)
-                FIO.DelOldestDirectory(BaseDirectory);
+                FIO.DelOldestFile(BaseDirectory);
 
             CreateFileSteam();
 
@@ -138,10 +138,10 @@ namespace SyvaNex.Unity
                     {
                         // 移动一份buffer数据长度的数据到内存再读取并写回到文件
                         fs.Position += bytes.Length;
-                        fs.Read(buf, 0, buf.Length);
+                        int readLength = fs.Read(buf, 0, buf.Length);
                         // 倒退到上次的读取起点开始写入
-                        fs.Position -= bytes.Length + buf.Length;
-                        fs.Write(buf, 0, buf.Length);
+                        fs.Position -= bytes.Length + readLength;
+                        fs.Write(buf, 0, readLength);
                     }
                 }
 
@@ -189,12 +189,22 @@ namespace SyvaNex.Unity
         }
 
 		/// <summary>
-		/// 将文件上传到服务器（未实现）
+		/// 将文件上传到服务器, 每个日志文件一次HTTP POST
 		/// </summary>
 		/// <param name="address">服务器地址</param>
 		public static void SendTo(string address)
 		{
-
+            foreach (FileStream stream in mFiles.Values)
+            {
+                stream.Flush();
+            }
+            using (var client = new System.Net.WebClient())
+            {
+                foreach (string path in Directory.GetFiles(BaseDirectory))
+                {
+                    client.UploadFile(address, path);
+                }
+            }
 		}
 
         public static void Dispose()

@@ -1,0 +1,50 @@
+// Stand-in for the 7-Zip LZMA SDK's Encoder and Decoder (outside code that NuGet does not serve).
+// Only the members FCompress calls; the work is handed on to SharpCompress's LzmaStream.
+using System.IO;
+using SharpCompress.Compressors.LZMA;
+
+namespace SevenZip.Compression.LZMA
+{
+    public class Encoder : ICoder, IWriteCoderProperties
+    {
+        public void WriteCoderProperties(Stream outStream)
+        {
+            using (var lzma = new LzmaStream(new LzmaEncoderProperties(), false, Stream.Null))
+            {
+                outStream.Write(lzma.Properties, 0, lzma.Properties.Length);
+            }
+        }
+
+        /// <summary>
+        /// Each call is one whole LZMA stream; disposing the LzmaStream flushes it and leaves
+        /// outStream open, so one encoder serves several calls.
+        /// </summary>
+        public void Code(Stream inStream, Stream outStream, long inSize, long outSize, ICodeProgress progress)
+        {
+            using (var lzma = new LzmaStream(new LzmaEncoderProperties(), false, outStream))
+            {
+                inStream.CopyTo(lzma);
+            }
+        }
+    }
+
+    public class Decoder : ICoder, ISetDecoderProperties
+    {
+        private byte[] mProperties;
+
+        public void SetDecoderProperties(byte[] properties)
+        {
+            mProperties = properties;
+        }
+
+        /// <summary>
+        /// LzmaStream takes the compressed bytes left in inStream, not inSize, which callers give
+        /// as the whole input's length.
+        /// </summary>
+        public void Code(Stream inStream, Stream outStream, long inSize, long outSize, ICodeProgress progress)
+        {
+            var lzma = new LzmaStream(mProperties, inStream, inStream.Length - inStream.Position, outSize);
+            lzma.CopyTo(outStream);
+        }
+    }
+}
