@@ -164,30 +164,34 @@ namespace SyvaNex
         
         public void Close()
         {
-            if (Sock == null || Sock == null) return;
-            Debug.WriteLine(FUtils.StrFormat(new object[] { "FNetConnect Close > ", FUtils.GetDebugCallStack(int.MaxValue) }));
-            if (mThreadTimeout != null)
+            // The receive thread closes on a disconnect too, so both callers take turns.
+            lock (Locker)
             {
-                if (Thread.CurrentThread != mThreadTimeout) mThreadTimeout.Abort();
-                mThreadTimeout = null;
-            }
+                if (Sock == null || Sock == null) return;
+                Debug.WriteLine(FUtils.StrFormat(new object[] { "FNetConnect Close > ", FUtils.GetDebugCallStack(int.MaxValue) }));
+                if (mThreadTimeout != null)
+                {
+                    if (Thread.CurrentThread != mThreadTimeout) mThreadTimeout.Abort();
+                    mThreadTimeout = null;
+                }
 
-            mSendWaitingDic?.Clear();
-            if (Sock.Connected)
-            {
-                Sock.Shutdown(SocketShutdown.Both);
-            }
-            DispatchAsyncEvent(EEvent.Disconnect, FNetEventParams.Create(this));
-            mPackIndex = 0; //重置序列号
+                mSendWaitingDic?.Clear();
+                if (Sock.Connected)
+                {
+                    Sock.Shutdown(SocketShutdown.Both);
+                }
+                DispatchAsyncEvent(EEvent.Disconnect, FNetEventParams.Create(this));
+                mPackIndex = 0; //重置序列号
 
-            if (Receive != null)
-            {
-                Receive.Dispose();
-                Receive = null;
+                if (Receive != null)
+                {
+                    Receive.Dispose();
+                    Receive = null;
+                }
+                Heartbeat.Reset();
+                Sock.Close();
+                Sock = null;
             }
-            Heartbeat.Reset();
-            Sock.Close();
-            Sock = null;
         }
         
         #region private

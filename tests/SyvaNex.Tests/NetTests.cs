@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net.Sockets;
+using Xunit;
+
+namespace SyvaNex.Tests
+{
+    public class NetTests : IDisposable
+    {
+        readonly int mPort = TestUtil.FreePort();
+        readonly FNetServer mServer = new FNetServer();
+        readonly ConcurrentQueue<string> mServerLog = new ConcurrentQueue<string>();
+        ulong mNow = 1000;
+
+        public NetTests()
+        {
+            foreach (FNetServer.EEvent e in Enum.GetValues(typeof(FNetServer.EEvent)))
+            {
+                var name = e;
+                if (name != FNetServer.EEvent.SendDataBytes) mServer.AddEvent(e, args => mServerLog.Enqueue(Describe(name, args)));
+            }
+            Assert.True(mServer.Startup("127.0.0.1", mPort, 10));
+        }
+
+        static string Describe(FNetServer.EEvent name, FEventParams args) =>
+            args is FNetServerEventParams s && s.Bytes != null ? $"{name} {s.Cmd} {s.Bytes.ReadStr()}" : name.ToString();
+
+        public void Dispose()
+        {
+            FNetMng.Clear();
+            if (mServer.IsStartup) mServer.Disconnect();
+        }
+
+        static byte[] Packet(ushort cmd, ushort packIndex, string body)
+        {
+            var bytes = new FBytes();
+            if (body != null) bytes.Write(body);
+            var head = BitConverter.GetBytes(cmd).Concat(BitConverter.GetBytes(bytes.Length)).Concat(BitConverter.GetBytes(packIndex));
+            return head.Concat(bytes.GetRealSizeBytes()).ToArray();
+        }
+
+        static byte[] ReadExactly(Socket sock, int count)
+        {
+            var buffer = new byte[count];
+            for (int got = 0; got < count;) got += sock.Receive(buffer, got, count - got, SocketFlags.None);
+            return buffer;
+        }
+
+        bool Logged(string entry) => TestUtil.WaitUntil(() => mServerLog.Contains(entry));
+
+        [Fact]
+        public void ServerFramesPacketsEchoesHeartbeatsAndChecksPackIndex()
+        {
+            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            client.Connect("127.0.0.1", mPort);
+            Assert.True(Logged("ClientConnect"));
+
+            client.Send(Packet(100, 0, "hi"));
+            Assert.True(Logged("ReceiveData 100 hi"));
+            client.Send(Packet(mServer.HeartCmd, 1, null));
+            var head = ReadExactly(client, 8);
+            Assert.Equal(mServer.HeartCmd, BitConverter.ToUInt16(head, 0));
+            Assert.Equal(0, BitConverter.ToInt32(head, 2));
+
+            var body = new FBytes();
+            body.Write("all");
+            mServer.Send(7, body);
+            head = ReadExactly(client, 8);
+            Assert.Equal(7, BitConverter.ToUInt16(head, 0));
+            Assert.Equal("all", new FBytes(ReadExactly(client, BitConverter.ToInt32(head, 2))).ReadStr());
+
+            client.Send(Packet(100, 9, "wrong index"));
+            Assert.True(Logged("ServerNetError"));
+            Assert.True(Logged("ClientClose"));
+            Assert.Empty(mServer.ClientConnDic);
+
+            mServer.Disconnect();
+            Assert.True(Logged("ServerDisconnect"));
+            Assert.Throws<SocketException>(() => new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp).Connect("127.0.0.1", mPort));
+        }
+
+        [Fact]
+        public void ClientConnectsSendsReceivesAndBeatsTheHeart()
+        {
+            mServer.AddEvent(FNetServer.EEvent.ReceiveData, e =>
+            {
+                var args = (FNetServerEventParams)e;
+                if (args.Cmd == 100) mServer.Send(args.Client.Id, 101, args.Bytes);
+            });
+            var net = FNetMng.Create("127.0.0.1", mPort);
+            var events = new ConcurrentQueue<string>();
+            foreach (FNetConnect.EEvent e in Enum.GetValues(typeof(FNetConnect.EEvent)))
+            {
+                var name = e;
+                net.AddEvent(e, args => events.Enqueue(name == FNetConnect.EEvent.ReceiveData ? $"{name} {((FNetEventParams)args).Cmd}" : name.ToString()));
+            }
+            Action tick = () => FNetMng.Update(mNow += 10);
+            Assert.True(TestUtil.WaitUntil(() => events.Contains("ConnectSuccess"), tick));
+            Assert.Equal("ConnectStart", events.First());
+            Assert.Same(net, FNetMng.Get("127.0.0.1", mPort));
+            Assert.Same(net, FNetMng.GetFirst());
+
+            var bytes = new FBytes();
+            bytes.Write("ping");
+            net.Send(100, bytes);
+            Assert.True(TestUtil.WaitUntil(() => events.Contains("ReceiveData 101"), tick));
+            Assert.True(Logged("ReceiveData 100 ping"));
+
+            // The next heartbeat goes out only after the echo of the last one, Interval apart.
+            net.Heartbeat.Interval = 50;
+            uint before = net.Heartbeat.SendedCount;
+            for (int i = 0; i < 30; i++)
+            {
+                tick();
+                System.Threading.Thread.Sleep(5);
+            }
+            Assert.InRange(net.Heartbeat.SendedCount - before, 3u, 6u);
+            Assert.True(net.IsConnected);
+
+            // A packet the server never answers times out and closes the connection.
+            net.Send(200, null, 30);
+            Assert.True(TestUtil.WaitUntil(() => events.Contains("Disconnect"), tick));
+            Assert.Contains("SendDataTimeout", events);
+
+            FNetMng.Remove("127.0.0.1", mPort);
+            FNetMng.Update(mNow);
+            Assert.Empty(FNetMng.NetList);
+        }
+
+        [Fact]
+        public void RefusedConnectionIsAConnectFail()
+        {
+            var net = FNetMng.Create("127.0.0.1", TestUtil.FreePort(), 5);
+            object failType = null;
+            net.AddEvent(FNetConnect.EEvent.ConnectFailure, e => failType = e.Args[0]);
+            Assert.True(TestUtil.WaitUntil(() => failType != null, () => FNetMng.Update(mNow += 10)));
+            Assert.Equal(FNetConnect.EConnectFailType.ConnectFail, failType);
+        }
+    }
+}
