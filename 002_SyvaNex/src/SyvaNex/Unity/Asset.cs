@@ -66,6 +66,9 @@ namespace SyvaNex.Unity
             // Cache and loader keys are lowercase, so paths that differ only by case share one
             // entry. The abort methods compare paths as given, so they need lowercase paths.
             path = path.ToLower();
+            // Every Load also sweeps the cache, before the lookup, so a loader never takes an
+            // entry that this sweep disposes.
+            ReleaseUnusedAssets();
             AssetLoader loader;
             // Requests for a path already loading join its loader. Init runs before this request
             // is added, and the coroutine paths reach DataList only after a yield, so the request
@@ -77,8 +80,6 @@ namespace SyvaNex.Unity
                 loader.Init();
             }
             loader.DataList.Add(new AssetLoaderData { Args = args, Call = call, ObjRef = refObj });
-            // Every Load also sweeps the cache.
-            ReleaseUnusedAssets();
         }
 
         /// <summary>
