@@ -50,53 +50,58 @@ namespace SyvaNex
 
         private void ReceiveCallback(IAsyncResult state)
         {
-            if (Sckt == null || !Sckt.Connected) return;
-            int len = 0;
-            try
+            // Close disposes this receiver under the same lock, so a callback never dispatches on
+            // a disposed receiver.
+            lock (FNetConnect.Locker)
             {
-                len = Sckt.EndReceive(state);
-            }
-            catch (SocketException)
-            {
-                DispatchEvent(EEvent.Disconnect, FNetReceiveEventParams.Create(this));
-                return;
-            }
-
-            mReadedLength += len;
-            if (len == 0)
-            {
-                DispatchEvent(EEvent.Disconnect, FNetReceiveEventParams.Create(this));
-            }
-            else if (mReadedLength < mReadMaxLength)
-            {
-                BeginReceiveData();
-            }
-            else if (!mIsReadedHead)
-            {
-                mCmd = BitConverter.ToUInt16(mData, 0);
-                mReadMaxLength = BitConverter.ToInt32(mData, 2);
-                mServerPackIndex = BitConverter.ToUInt16(mData, 6);
-                mIsReadedHead = true;
-                mData = null;
-                mReadedLength = 0;
-
-                if (mReadMaxLength == 0)
+                if (Sckt == null || !Sckt.Connected) return;
+                int len = 0;
+                try
                 {
-                    DispatchEvent(EEvent.ReceiveData, FNetReceiveEventParams.Create(this, mServerPackIndex, mCmd, null));
-                    ResetData();
+                    len = Sckt.EndReceive(state);
                 }
-                else if (mReadMaxLength < 0 || mReadMaxLength > int.MaxValue)
+                catch (SocketException)
                 {
                     DispatchEvent(EEvent.Disconnect, FNetReceiveEventParams.Create(this));
                     return;
                 }
-                BeginReceiveData();
-            }
-            else
-            {
-                DispatchEvent(EEvent.ReceiveData, FNetReceiveEventParams.Create(this, mServerPackIndex, mCmd, mData));
-                ResetData();
-                BeginReceiveData();
+
+                mReadedLength += len;
+                if (len == 0)
+                {
+                    DispatchEvent(EEvent.Disconnect, FNetReceiveEventParams.Create(this));
+                }
+                else if (mReadedLength < mReadMaxLength)
+                {
+                    BeginReceiveData();
+                }
+                else if (!mIsReadedHead)
+                {
+                    mCmd = BitConverter.ToUInt16(mData, 0);
+                    mReadMaxLength = BitConverter.ToInt32(mData, 2);
+                    mServerPackIndex = BitConverter.ToUInt16(mData, 6);
+                    mIsReadedHead = true;
+                    mData = null;
+                    mReadedLength = 0;
+
+                    if (mReadMaxLength == 0)
+                    {
+                        DispatchEvent(EEvent.ReceiveData, FNetReceiveEventParams.Create(this, mServerPackIndex, mCmd, null));
+                        ResetData();
+                    }
+                    else if (mReadMaxLength < 0 || mReadMaxLength > int.MaxValue)
+                    {
+                        DispatchEvent(EEvent.Disconnect, FNetReceiveEventParams.Create(this));
+                        return;
+                    }
+                    BeginReceiveData();
+                }
+                else
+                {
+                    DispatchEvent(EEvent.ReceiveData, FNetReceiveEventParams.Create(this, mServerPackIndex, mCmd, mData));
+                    ResetData();
+                    BeginReceiveData();
+                }
             }
         }
 
