@@ -252,7 +252,6 @@ namespace UnityEngine.Events
     {
         event Action mCalls;
         public void AddListener(Action call) => mCalls += call;
-        public void RemoveListener(Action call) => mCalls -= call;
         public void Invoke() => mCalls?.Invoke();
     }
 }

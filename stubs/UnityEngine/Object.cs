@@ -57,7 +57,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -155,7 +154,7 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform mParent;
         internal List<Transform> mChildren = new List<Transform>();
@@ -165,7 +164,6 @@ namespace UnityEngine
         public Transform parent { get => mParent; set => SetParent(value, true); }
         public int childCount => mChildren.Count;
         public Transform GetChild(int index) => mChildren[index];
-        public IEnumerator GetEnumerator() => mChildren.ToList().GetEnumerator();
 
         /// <summary>
         /// World positions are not modelled, so worldPositionStays changes nothing.
@@ -176,8 +174,6 @@ namespace UnityEngine
             mParent = parent;
             parent?.mChildren.Add(this);
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetSiblingIndex(int index)
         {

@@ -46,9 +46,8 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
     {
-        public bool IsPressed { get; private set; }
-        public virtual void OnPointerDown(PointerEventData eventData) => IsPressed = true;
-        public virtual void OnPointerUp(PointerEventData eventData) => IsPressed = false;
+        public virtual void OnPointerDown(PointerEventData eventData) { }
+        public virtual void OnPointerUp(PointerEventData eventData) { }
     }
 
     public class Button : Selectable, IPointerClickHandler
