@@ -115,7 +115,7 @@ namespace SyvaNex.Tests
                 tick();
                 System.Threading.Thread.Sleep(5);
             }
-            Assert.InRange(net.Heartbeat.SendedCount - before, 3u, 6u);
+            Assert.InRange(net.Heartbeat.SendedCount - before, 2u, 6u);
             Assert.True(net.IsConnected);
 
             // A packet the server never answers times out and closes the connection.

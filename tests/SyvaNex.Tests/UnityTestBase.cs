@@ -54,16 +54,12 @@ namespace SyvaNex.Tests
             for (int i = 0; i < count; i++) Host.Frame(deltaTime);
         }
 
-        protected static bool FramesUntil(Func<bool> condition, int maxFrames = 200, float deltaTime = 0.05f)
-        {
-            // A little real time a frame, for work that runs on other threads.
-            for (int i = 0; i < maxFrames && !condition(); i++)
-            {
-                Host.Frame(deltaTime);
-                System.Threading.Thread.Sleep(2);
-            }
-            return condition();
-        }
+        /// <summary>
+        /// Runs frames until the condition holds, with a little real time a frame for work on
+        /// other threads; false after five seconds.
+        /// </summary>
+        protected static bool FramesUntil(Func<bool> condition, float deltaTime = 0.05f) =>
+            TestUtil.WaitUntil(condition, () => Host.Frame(deltaTime));
 
         /// <summary>
         /// A layout object as Resources or a bundle would hold it: a CanvasGroup root with named
