@@ -26,6 +26,12 @@ namespace SyvaNex
             string[] typeNames = lines[1].Split('\t');
             byte[] fields = names.Select(name => Convert.ToByte(Enum.Parse(fieldsEnumType, name))).ToArray();
             int sidColumn = Array.IndexOf(fields, (byte)0);
+            // Each column's type, resolved once: C# keywords and scalar types found by
+            // Runtime.GetType are converted here; any other type name (null) goes to parseCustomData.
+            Type[] types = typeNames
+                .Select(name => KeywordTypes.TryGetValue(name, out var type) ? type : Runtime.GetType(name))
+                .Select(type => type != null && typeof(IConvertible).IsAssignableFrom(type) ? type : null)
+                .ToArray();
 
             Cfg.WriteCfgFieldCount(cfgIndex, (byte)Enum.GetValues(fieldsEnumType).Length);
             for (int i = 2; i < lines.Length; i++)
@@ -42,11 +48,8 @@ namespace SyvaNex
                         object value = sid;
                         if (j != sidColumn)
                         {
-                            // C# keywords and scalar types found by Runtime.GetType are converted
-                            // here; any other type name goes to parseCustomData.
-                            if (!KeywordTypes.TryGetValue(typeNames[j], out var type)) type = Runtime.GetType(typeNames[j]);
-                            if (type != null && typeof(IConvertible).IsAssignableFrom(type))
-                                value = CfgParseTool.Parse(cells[j], type);
+                            if (types[j] != null)
+                                value = CfgParseTool.Parse(cells[j], types[j]);
                             else
                                 value = parseCustomData(cells[j], new FieldInfo { Index = fields[j], TypeName = typeNames[j] });
                         }
