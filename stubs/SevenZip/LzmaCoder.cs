@@ -38,12 +38,12 @@ namespace SevenZip.Compression.LZMA
         }
 
         /// <summary>
-        /// LzmaStream takes the compressed bytes left in inStream, not inSize, which callers give
-        /// as the whole input's length.
+        /// inSize is not handed on: callers give the whole input's length, and an unknown input
+        /// size (-1) lets LzmaStream stop at the stream's own end, an empty one included.
         /// </summary>
         public void Code(Stream inStream, Stream outStream, long inSize, long outSize, ICodeProgress progress)
         {
-            var lzma = new LzmaStream(mProperties, inStream, inStream.Length - inStream.Position, outSize);
+            var lzma = new LzmaStream(mProperties, inStream, -1, outSize);
             lzma.CopyTo(outStream);
         }
     }

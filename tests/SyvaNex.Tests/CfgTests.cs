@@ -57,6 +57,12 @@ namespace SyvaNex.Tests
             Assert.Equal(20u, Cfg.FindSid<string, int, float>(1, 1, 2, 3, (name, hp, speed) => speed > 2));
             Assert.Equal(20u, Cfg.FindSid(1, new[] { typeof(string), typeof(int) }, new byte[] { 1, 2 }, data => (int)data[1] == 7));
             Assert.Equal(0u, Cfg.FindSid<string>(1, 1, name => name == "None"));
+
+            // A write after a read is appended, not written where the read stopped.
+            Assert.Equal("Axe", Cfg.Get<string>(1, 1, 10));
+            Cfg.Write(1, 30, 1, "Cannon");
+            Assert.Equal(5, Cfg.Get<int>(1, 2, 10));
+            Assert.Equal("Cannon", Cfg.Get<string>(1, 1, 30));
         }
 
         [Fact]

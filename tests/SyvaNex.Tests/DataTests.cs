@@ -20,6 +20,7 @@ namespace SyvaNex.Tests
             bytes.Write(-9L); bytes.Write(10UL); bytes.Write(1.25f); bytes.Write(2.5); bytes.Write("héllo");
             bytes.Write(new[] { 1, 2 }); bytes.Write(new[] { new[] { "a" }, new[] { "b", "c" } }); bytes.Write(new[] { new[] { new[] { 3L } } });
             bytes.WriteInteger(200); bytes.WriteInteger(-300); bytes.WriteInteger(70000); bytes.WriteInteger(5000000000);
+            bytes.Write(0.57); bytes.Write(1.06f);
             bytes.FloatPrecision = 0;
             bytes.Write(0.1f);
 
@@ -32,6 +33,7 @@ namespace SyvaNex.Tests
             Assert.Equal("c", bytes.ReadStrArr2()[1][1]);
             Assert.Equal(3L, bytes.ReadLongArr3()[0][0][0]);
             Assert.Equal(new long[] { 200, -300, 70000, 5000000000 }, new[] { bytes.ReadInteger(), bytes.ReadInteger(), bytes.ReadInteger(), bytes.ReadInteger() });
+            Assert.Equal(0.57, bytes.ReadDouble()); Assert.Equal(1.06f, bytes.ReadFloat());
             bytes.FloatPrecision = 0;
             Assert.Equal(0.1f, bytes.ReadFloat());
             Assert.Equal(bytes.Length, bytes.Pos);
@@ -53,6 +55,9 @@ namespace SyvaNex.Tests
             Assert.Equal(0.5f, copy.Stats[1]);
             Assert.Equal(EKind.B, copy.Kind);
             Assert.Equal(4, ((Point)copy.Extra).X);
+            // Trailing null fields end where the object ends, not in the next value.
+            var heroes = FBytes.Decode<List<Hero>>(FBytes.Encode(new List<Hero> { new Hero { Name = "a" }, new Hero { Name = "b" } }).Also(b => b.Pos = 0));
+            Assert.Equal("b", heroes[1].Name);
             Assert.Equal(new object[] { 1, "a" }, FBytes.Decode<object[]>(FBytes.Encode(new object[] { 1, "a" }).Also(b => b.Pos = 0)));
         }
     }
@@ -73,6 +78,7 @@ namespace SyvaNex.Tests
             Assert.True(packed.Length < Data.Length);
             Assert.Equal(Data.Length, BitConverter.ToInt32(packed, 5));
             Assert.Equal(Data, FCompress.UncompressLZMA(packed));
+            Assert.Empty(FCompress.UncompressLZMA(FCompress.CompressLZMA(new byte[0])));
         }
 
         [Fact]
@@ -87,7 +93,8 @@ namespace SyvaNex.Tests
             FCompress.CompressLZMA(file);
             Assert.NotEqual(Data, File.ReadAllBytes(file));
             var ms = new MemoryStream();
-            FCompress.UncompressLZMAAsync(file, ms).Wait();
+            // Another loader reading the same file at once.
+            using (File.OpenRead(file)) FCompress.UncompressLZMAAsync(file, ms).Wait();
             Assert.Equal(Data, ms.ToArray());
             FCompress.UncompressLZMA(file);
             Assert.Equal(Data, File.ReadAllBytes(file));

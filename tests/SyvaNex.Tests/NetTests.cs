@@ -24,7 +24,7 @@ namespace SyvaNex.Tests
         }
 
         static string Describe(FNetServer.EEvent name, FEventParams args) =>
-            args is FNetServerEventParams s && s.Bytes != null ? $"{name} {s.Cmd} {s.Bytes.ReadStr()}" : name.ToString();
+            args is FNetServerEventParams s && s.Bytes != null ? $"{name} {s.Cmd} {(s.Bytes.Length > 0 ? s.Bytes.ReadStr() : "empty")}" : name.ToString();
 
         public void Dispose()
         {
@@ -52,14 +52,22 @@ namespace SyvaNex.Tests
         [Fact]
         public void ServerFramesPacketsEchoesHeartbeatsAndChecksPackIndex()
         {
-            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            var welcome = new FBytes();
+            welcome.Write("welcome");
+            mServer.AddEvent(FNetServer.EEvent.ClientConnect, e => mServer.Send(((FNetServerEventParams)e).Client.Id, 500, welcome));
+            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 };
             client.Connect("127.0.0.1", mPort);
             Assert.True(Logged("ClientConnect"));
+            var head = ReadExactly(client, 8);
+            Assert.Equal(500, BitConverter.ToUInt16(head, 0));
+            Assert.Equal("welcome", new FBytes(ReadExactly(client, BitConverter.ToInt32(head, 2))).ReadStr());
 
             client.Send(Packet(100, 0, "hi"));
             Assert.True(Logged("ReceiveData 100 hi"));
-            client.Send(Packet(mServer.HeartCmd, 1, null));
-            var head = ReadExactly(client, 8);
+            client.Send(Packet(302, 1, null));
+            Assert.True(Logged("ReceiveData 302 empty"));
+            client.Send(Packet(mServer.HeartCmd, 2, null));
+            head = ReadExactly(client, 8);
             Assert.Equal(mServer.HeartCmd, BitConverter.ToUInt16(head, 0));
             Assert.Equal(0, BitConverter.ToInt32(head, 2));
 
@@ -75,7 +83,20 @@ namespace SyvaNex.Tests
             Assert.True(Logged("ClientClose"));
             Assert.Empty(mServer.ClientConnDic);
 
+            // A client whose connection is reset while the server is busy with its last packet.
+            var busy = new System.Threading.ManualResetEventSlim();
+            mServer.AddEvent(FNetServer.EEvent.ReceiveData, e => { if (((FNetServerEventParams)e).Cmd != 303) return; mServerLog.Enqueue("busy"); busy.Wait(5000); });
+            var reset = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            reset.Connect("127.0.0.1", mPort);
+            reset.Send(Packet(303, 0, null));
+            Assert.True(Logged("busy"));
+            reset.LingerState = new LingerOption(true, 0);
+            reset.Close();
+            // A send that meets the reset marks the server's socket not connected.
+            var resetClient = mServer.ClientConnDic.Values.Single();
+            Assert.True(TestUtil.WaitUntil(() => { mServer.Send(resetClient.Id, 304, null); return !resetClient.Sock.Connected; }));
             mServer.Disconnect();
+            busy.Set();
             Assert.True(Logged("ServerDisconnect"));
             Assert.Throws<SocketException>(() => new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp).Connect("127.0.0.1", mPort));
         }
@@ -124,7 +145,8 @@ namespace SyvaNex.Tests
             Assert.Contains("SendDataTimeout", events);
 
             FNetMng.Remove("127.0.0.1", mPort);
-            FNetMng.Update(mNow);
+            FNetMng.Remove("127.0.0.1", mPort);
+            FNetMng.Clear();
             Assert.Empty(FNetMng.NetList);
         }
 

@@ -49,8 +49,10 @@ namespace SyvaNex.Tests
             var a = Connect();
             var b = Connect();
             var created = new ConcurrentQueue<SyncBox>();
+            var createdOnA = new ConcurrentQueue<SyncBox>();
             var removed = new ConcurrentQueue<object>();
             b.AddEvent(FNetSyncer.EEvent.CreateNetSyncObj, e => created.Enqueue((SyncBox)e.Args[0]));
+            a.AddEvent(FNetSyncer.EEvent.CreateNetSyncObj, e => createdOnA.Enqueue((SyncBox)e.Args[0]));
             b.AddEvent(FNetSyncer.EEvent.RemoveSyncObj, e => removed.Enqueue(e.Args[0]));
 
             // The sender thread sends each member once at first; the server's copy takes it.
@@ -58,9 +60,16 @@ namespace SyvaNex.Tests
             a.AddSyncObj(boxA);
             Assert.True(TestUtil.WaitUntil(() => syncServer.NetSyncHandles.TryGetValue(11, out var h) && ((SyncBox)h.BindObj).Hp == 7, Tick));
 
-            b.AddSyncObj(new SyncBox { Uid = 22 });
+            var boxB = new SyncBox { Uid = 22 };
+            b.AddSyncObj(boxB);
             Assert.True(TestUtil.WaitUntil(() => created.Any(box => box.Uid == 11), Tick));
             var copy = created.First(box => box.Uid == 11);
+
+            // A's second object reaches B once; A is not sent the objects it already holds.
+            var boxA2 = new SyncBox { Uid = 12 };
+            a.AddSyncObj(boxA2);
+            Assert.True(TestUtil.WaitUntil(() => created.Any(box => box.Uid == 12), Tick));
+            var copy2 = created.First(box => box.Uid == 12);
 
             boxA.Hp = 42;
             a.ImmediatelySyncObjMembers(boxA, typeof(SyncBox).GetField("Hp"));
@@ -69,6 +78,16 @@ namespace SyvaNex.Tests
             a.Invoke(new Action<string>(boxA.Say), true, "hello");
             Assert.Equal("hello", boxA.Said);
             Assert.True(TestUtil.WaitUntil(() => copy.Said == "hello", Tick));
+            b.Invoke(new Action<string>(boxB.Say), false, "hi");
+            Assert.True(TestUtil.WaitUntil(() => createdOnA.Any(box => box.Said == "hi"), Tick));
+
+            // The server does not answer a removal, so it waits for no reply.
+            a.RemoveSyncObj(boxA2);
+            Assert.True(TestUtil.WaitUntil(() => removed.Contains(copy2), Tick));
+            FNetMng.Update(mNow += 4000);
+            Assert.True(a.Net.IsConnected);
+            Assert.Equal(new uint[] { 11, 12 }, created.Select(box => box.Uid).OrderBy(uid => uid));
+            Assert.Equal(new uint[] { 22 }, createdOnA.Select(box => box.Uid));
 
             // A client that leaves has its objects removed on the others.
             a.Net.Close();

@@ -5,6 +5,9 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
+// Unity puts scripts in the global namespace by default.
+public class GlobalNote { public int Id; }
+
 namespace SyvaNex.Tests
 {
     public class UtilTests
@@ -43,6 +46,7 @@ namespace SyvaNex.Tests
             Assert.Throws<Exception>(() => FUtils.ReplaceStrWithBindObj(src, "{$Nope}"));
             Assert.True(FUtils.TypeIsBuiltIn(typeof(int)));
             Assert.False(FUtils.TypeIsBuiltIn(typeof(Named)));
+            Assert.False(FUtils.TypeIsBuiltIn(typeof(GlobalNote)));
         }
 
         [Fact]

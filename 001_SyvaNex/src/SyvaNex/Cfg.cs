@@ -165,14 +165,16 @@ namespace SyvaNex
 
 
 
-            // A leading padding byte keeps every real record at offset 1 or later, so offset 0 can
-            // stand for "not written".
+            // Reads move the position, so a record is always appended at the end. A leading padding
+            // byte keeps every real record at offset 1 or later, so offset 0 can stand for "not
+            // written".
+            mCfgFs.Seek(0, SeekOrigin.End);
             if (mCfgFs.Position == 0)
             {
                 mCfgFs.WriteByte(0);
             }
 
-            // The offset is taken before the record is appended, and field must be below the field
+            // The offset is the end of the file, and field must be below the field
             // count. Writing the same field again appends a new record, and the index then points
             // at the newer one.
             mCfgIndexer[cfg][sid][field] = (int) mCfgFs.Position;

@@ -314,7 +314,7 @@ namespace SyvaNex
         public void ReadULongArr(ref ulong[] arr, int arrayOffset = 0) { var len = ReadLength(ArrayHeadByteLength); for (int i = 0; i < len; i++) { arr[i + arrayOffset] = ReadULong(); } }
         public void ReadULongArr2(ref ulong[][] arr, int arrayOffset = 0) { var len = ReadLength(ArrayHeadByteLength); for (int i = 0; i < len; i++) { arr[i + arrayOffset] = ReadULongArr(); } }
         public void ReadULongArr3(ref ulong[][][] arr, int arrayOffset = 0) { var len = ReadLength(ArrayHeadByteLength); for (int i = 0; i < len; i++) { arr[i + arrayOffset] = ReadULongArr2(); } }
-        public void Write(float v) { if (FloatPrecision != 0) Write((int)(v * FloatPrecision)); else Add(System.BitConverter.GetBytes(v)); }
+        public void Write(float v) { if (FloatPrecision != 0) Write((int)System.Math.Round(v * FloatPrecision)); else Add(System.BitConverter.GetBytes(v)); }
         public void Write(float[] v) { WriteLength(v.Length, ArrayHeadByteLength); foreach (float f in v) Write(f); }
         public void Write(float[][] v) { WriteLength(v.Length, ArrayHeadByteLength); foreach (float[] f in v) Write(f); }
         public void Write(float[][][] v) { WriteLength(v.Length, ArrayHeadByteLength); foreach (float[][] f in v) Write(f); }
@@ -327,7 +327,7 @@ namespace SyvaNex
         public void ReadFloatArr(ref float[] arr, int arrayOffset = 0) { var len = ReadLength(ArrayHeadByteLength); for (int i = 0; i < len; i++) { arr[i + arrayOffset] = ReadFloat(); } }
         public void ReadFloatArr2(ref float[][] arr, int arrayOffset = 0) { var len = ReadLength(ArrayHeadByteLength); for (int i = 0; i < len; i++) { arr[i + arrayOffset] = ReadFloatArr(); } }
         public void ReadFloatArr3(ref float[][][] arr, int arrayOffset = 0) { var len = ReadLength(ArrayHeadByteLength); for (int i = 0; i < len; i++) { arr[i + arrayOffset] = ReadFloatArr2(); } }
-        public void Write(double v) { if (FloatPrecision != 0) Write((long)(v * FloatPrecision)); else Add(System.BitConverter.GetBytes(v)); }
+        public void Write(double v) { if (FloatPrecision != 0) Write((long)System.Math.Round(v * FloatPrecision)); else Add(System.BitConverter.GetBytes(v)); }
         public void Write(double[] v) { WriteLength(v.Length, ArrayHeadByteLength); foreach (double f in v) Write(f); }
         public void Write(double[][] v) { WriteLength(v.Length, ArrayHeadByteLength); foreach (double[] f in v) Write(f); }
         public void Write(double[][][] v) { WriteLength(v.Length, ArrayHeadByteLength); foreach (double[][] f in v) Write(f); }
@@ -458,6 +458,7 @@ namespace SyvaNex
                         EncodeWrite(bytes, v, fs[i].FieldType);
                     }
                 }
+                bytes.Write(byte.MaxValue);
             }
         }
         public static T Decode<T>(FBytes bytes) => (T)DecodeRead(bytes, typeof(T));
@@ -504,15 +505,9 @@ namespace SyvaNex
             {
                 v = SyvaNex.Runtime.Instance(t);
                 var fs = t.GetFields();
-                byte curIndex = byte.MaxValue;
-                for (byte i = 0; i < fs.Length; i++)
+                for (byte i = bytes.ReadByte(); i != byte.MaxValue; i = bytes.ReadByte())
                 {
-                    if (curIndex == byte.MaxValue) curIndex = bytes.ReadByte();
-                    if (curIndex == i)
-                    {
-                        curIndex = byte.MaxValue;
-                        fs[i].SetValue(v, DecodeRead(bytes, fs[i].FieldType));
-                    }
+                    fs[i].SetValue(v, DecodeRead(bytes, fs[i].FieldType));
                 }
             }
             return v;

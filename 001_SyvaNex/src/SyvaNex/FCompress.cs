@@ -114,7 +114,7 @@ namespace SyvaNex
         public static void UncompressLZMA(string inFile, Stream outStream)
         {
             var decoder = new Decoder();
-            using (FileStream fileInMemory = new FileStream(inFile, FileMode.Open, FileAccess.ReadWrite))
+            using (FileStream fileInMemory = new FileStream(inFile, FileMode.Open, FileAccess.Read))
             {
                 var properties = new byte[5];
                 fileInMemory.Read(properties, 0, 5);

@@ -35,7 +35,7 @@ namespace SyvaNex
             {
                 for (int i = 0; i < NetList.Count; i++)
                 {
-                    if (NetList[i].Ip == ip && NetList[i].Port == port) NetList[i].Dispose();
+                    if (NetList[i].Ip == ip && NetList[i].Port == port && !NetList[i].IsDisposed) NetList[i].Dispose();
                 }
             }
         }
@@ -46,7 +46,7 @@ namespace SyvaNex
             {
                 for (int i = 0; i < NetList.Count; i++)
                 {
-                    NetList[i].Dispose();
+                    if (!NetList[i].IsDisposed) NetList[i].Dispose();
                 }
 
                 Update(0);

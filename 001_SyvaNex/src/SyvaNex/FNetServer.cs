@@ -114,7 +114,7 @@ namespace SyvaNex
             {
                 foreach( ClientConnected connClient in ClientConnDic.Values )
                 {
-                    connClient.Sock.Shutdown( SocketShutdown.Both );
+                    if( connClient.Sock.Connected ) connClient.Sock.Shutdown( SocketShutdown.Both );
                     connClient.Sock.Close();
                 }
                 ClientConnDic.Clear();
@@ -202,8 +202,8 @@ namespace SyvaNex
                         Port = ((IPEndPoint)connSocket.RemoteEndPoint).Port ,
                         PackIndex = 0
                     };
-                    ClientConnect( client );
                     ClientConnDic.Add( client.Id , client );
+                    ClientConnect( client );
                     BeginReceive( client );
                     ServerSocket.BeginAccept( ClientListen , ServerSocket );
                 }
@@ -276,7 +276,7 @@ namespace SyvaNex
                     }
                     if( client.ReadMaxLength == 0 ) // > 无包内容
                     {
-                        DataHandler( client , client.DataBytes , client.Cmd );
+                        DataHandler( client , new byte[0] , client.Cmd );
                         // 读取下一个数据包头
                         client.IsReadedHead = false;
                         client.ReadMaxLength = 8;

@@ -177,7 +177,7 @@ namespace SyvaNex
                     FBytes bytes = new FBytes( 32 );
                     bytes.Write( (byte)ENetSyncType.RemoveSyncObj );
                     bytes.WriteInteger( bindObj.Uid );
-                    Net.Send( NetSyncCmd , bytes , 3000 );
+                    Net.Send( NetSyncCmd , bytes , 0 );
                     mSendSyncHandles.RemoveAt( i );
                     break;
                 }

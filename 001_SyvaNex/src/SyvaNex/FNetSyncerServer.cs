@@ -47,50 +47,56 @@ namespace SyvaNex
             FNetSyncer.ENetSyncType netSyncType = (FNetSyncer.ENetSyncType)e.Bytes.ReadByte();
             uint uid = (uint)e.Bytes.ReadInteger();
             FNetSyncHandle handle;
-            switch( netSyncType )
-            {
-                case FNetSyncer.ENetSyncType.CreateSyncObj: //创建同步对象并记录到该客户端
-                    string instType = e.Bytes.ReadStr();
-                    IFNetSyncObj bindObj = IsNetSyncType( instType ) ? Runtime.Instance( instType ) as IFNetSyncObj : null;
-                    if( bindObj != null ) {
-                        //新对象
-                        bindObj.Uid = uid;
-                        handle = new FNetSyncHandle( bindObj );
-                        NetSyncHandles.Add( uid , handle );
-                        List<uint> clientHandles;
-                        if( !ClientIdToNetId.TryGetValue( e.Client.Id , out clientHandles ) ) {
-                            clientHandles = new List<uint>();
-                            ClientIdToNetId.Add( e.Client.Id , clientHandles );
-                        }
-                        clientHandles.Add( uid );
+            // Each client's socket thread runs this: the changes and the forward that follows them
+            // take turns with the other clients'.
+            lock( NetSyncHandles ) {
+                switch( netSyncType )
+                {
+                    case FNetSyncer.ENetSyncType.CreateSyncObj: //创建同步对象并记录到该客户端
+                        string instType = e.Bytes.ReadStr();
+                        IFNetSyncObj bindObj = IsNetSyncType( instType ) ? Runtime.Instance( instType ) as IFNetSyncObj : null;
+                        if( bindObj != null ) {
+                            //新对象
+                            bindObj.Uid = uid;
+                            handle = new FNetSyncHandle( bindObj );
+                            NetSyncHandles.Add( uid , handle );
+                            List<uint> clientHandles;
+                            bool isFirstObj = !ClientIdToNetId.TryGetValue( e.Client.Id , out clientHandles );
+                            if( isFirstObj ) {
+                                clientHandles = new List<uint>();
+                                ClientIdToNetId.Add( e.Client.Id , clientHandles );
+                            }
+                            clientHandles.Add( uid );
 
-                        //下发
-                        FBytes bytes = new FBytes( 32 );
-                        lock( NetSyncHandles ) {
-                            foreach( KeyValuePair<uint , FNetSyncHandle> kvp in NetSyncHandles ) {
-                                if( kvp.Key == uid ) continue;
-                                bytes.Write( (byte)FNetSyncer.ENetSyncType.CreateSyncObj );
-                                bytes.WriteInteger( (long)kvp.Key );
-                                bytes.Write( kvp.Value.BindObj.GetType().FullName );
-                                Net.Send( e.Client.Id , FNetSyncer.NetSyncCmd , bytes );
-                                bytes.Reset( 0 );
+                            //下发: the objects held go to a client once, with its first object; later
+                            // ones reach it by the forward below
+                            FBytes bytes = new FBytes( 32 );
+                            if( isFirstObj ) {
+                                foreach( KeyValuePair<uint , FNetSyncHandle> kvp in NetSyncHandles ) {
+                                    if( kvp.Key == uid ) continue;
+                                    bytes.Write( (byte)FNetSyncer.ENetSyncType.CreateSyncObj );
+                                    bytes.WriteInteger( (long)kvp.Key );
+                                    bytes.Write( kvp.Value.BindObj.GetType().FullName );
+                                    Net.Send( e.Client.Id , FNetSyncer.NetSyncCmd , bytes );
+                                    bytes.Reset( 0 );
+                                }
                             }
                         }
-                    }
-                    break;
-                case FNetSyncer.ENetSyncType.RemoveSyncObj:
-                    NetSyncHandles.Remove( uid );
-                    ClientIdToNetId[e.Client.Id].Remove( uid );
-                    break;
-                case FNetSyncer.ENetSyncType.MemberValue:
-                    if( NetSyncHandles.TryGetValue( uid , out handle ) ) {
-                        handle.OnReceiveSync( e.Bytes );
-                    }
-                    break;
-                case FNetSyncer.ENetSyncType.Invoke:
-                    break;
+                        break;
+                    case FNetSyncer.ENetSyncType.RemoveSyncObj:
+                        NetSyncHandles.Remove( uid );
+                        ClientIdToNetId[e.Client.Id].Remove( uid );
+                        break;
+                    case FNetSyncer.ENetSyncType.MemberValue:
+                        if( NetSyncHandles.TryGetValue( uid , out handle ) ) {
+                            handle.OnReceiveSync( e.Bytes );
+                        }
+                        break;
+                    case FNetSyncer.ENetSyncType.Invoke:
+                        break;
+                }
+                SendSyncData( e.Client.Id , e.Bytes );
             }
-            SendSyncData( e.Client.Id , e.Bytes );
         }
 
         private static bool IsNetSyncType( string typeName )

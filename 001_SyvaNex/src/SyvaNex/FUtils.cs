@@ -366,7 +366,7 @@ namespace SyvaNex
             return dest;
         }
 
-        public static bool TypeIsBuiltIn(Type t) { return t.Namespace == "System" || t.Namespace.StartsWith("System") || t.Module.ScopeName == "CommonLanguageRuntimeLibrary"; }
+        public static bool TypeIsBuiltIn(Type t) { return t.Namespace != null && (t.Namespace == "System" || t.Namespace.StartsWith("System") || t.Module.ScopeName == "CommonLanguageRuntimeLibrary"); }
         public static string ReplaceStrWithBindObj(object referenceTarget, string srcString, string pattern = @"\{\$(.+?)\}"/*如：{$value1}*/)
         {
             Type type = referenceTarget.GetType();
