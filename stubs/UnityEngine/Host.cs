@@ -127,6 +127,16 @@ namespace UnityEngine
         }
 
         /// <summary>
+        /// Unity's rule: a behaviour wakes once, when its object is active in the hierarchy.
+        /// </summary>
+        internal static void Wake(Component comp)
+        {
+            if (!(comp is MonoBehaviour mono) || mono.mAwoken || !mono.gameObject.activeInHierarchy) return;
+            mono.mAwoken = true;
+            SendMessage(mono, "Awake");
+        }
+
+        /// <summary>
         /// Calls a message method found by name whatever its access, as Unity does; an exception
         /// is logged, not thrown.
         /// </summary>

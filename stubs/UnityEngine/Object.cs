@@ -43,7 +43,7 @@ namespace UnityEngine
             var root = GameObject.Clone(source, map, copies);
             root.name = source.name + "(Clone)";
             foreach (var pair in copies) Host.CopySerializedFields(pair.Key, pair.Value, map);
-            foreach (var pair in copies) Host.SendMessage(pair.Value, "Awake");
+            foreach (var pair in copies) Host.Wake(pair.Value);
             return map[original];
         }
     }
@@ -62,7 +62,15 @@ namespace UnityEngine
             transform = (Transform)Attach(typeof(Transform));
         }
 
-        public void SetActive(bool value) => activeSelf = value;
+        /// <summary>
+        /// Activating wakes the components of this object and its children that were added while
+        /// they were inactive in the hierarchy.
+        /// </summary>
+        public void SetActive(bool value)
+        {
+            activeSelf = value;
+            if (value) foreach (var mono in GetComponentsInChildren<MonoBehaviour>()) Host.Wake(mono);
+        }
 
         /// <summary>
         /// Adds without Awake; a RectTransform replaces the Transform and keeps its parent and
@@ -94,10 +102,14 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
+        /// <summary>
+        /// Awake runs at once only when the object is active in the hierarchy, else when it
+        /// becomes so.
+        /// </summary>
         public Component AddComponent(Type t)
         {
             var comp = Attach(t);
-            Host.SendMessage(comp, "Awake");
+            Host.Wake(comp);
             return comp;
         }
 
@@ -226,7 +238,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool mStarted;
+        internal bool mStarted, mAwoken;
 
         /// <summary>
         /// Runs the routine up to its first yield at once; the rest runs in later frames.

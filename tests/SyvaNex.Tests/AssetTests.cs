@@ -80,17 +80,26 @@ namespace SyvaNex.Tests
         {
             var main = Layout("main");
             Host.AddBundleAsset("main", main);
+            Host.AddBundleAsset("side", Layout("side"));
             Host.AddBundleAsset("dep", new Texture2D(1, 1));
             AddBundle("ui/dep", "h1");
             AddBundle("ui/main", "h2", "ui/dep");
-            Directory.CreateDirectory(Path.Combine(Asset.UNCOMPRESS_DIR, "ui"));
+            AddBundle("ui/side", "h3", "ui/dep");
 
+            // Two assets that share a dependency, in one frame, on a fresh install; a bad path
+            // calls back at once with nothing loaded.
             var owner = new GameObject("owner");
-            AssetCacheData loaded = null;
+            var sideOwner = new GameObject("sideOwner");
+            AssetCacheData loaded = null, side = null, bad = null;
             Asset.Load(owner, "ui/main", (cache, args) => loaded = cache);
-            Assert.True(FramesUntil(() => loaded != null && Asset.UncompressMap.Count == 2));
+            Asset.Load(sideOwner, "ui/side", (cache, args) => side = cache);
+            Asset.Load(null, "ui/none", (cache, args) => bad = cache);
+            Assert.NotNull(bad);
+            Assert.Null(bad.Loaded);
+            Assert.True(FramesUntil(() => loaded != null && side != null && Asset.UncompressMap.Count == 3));
             Assert.Same(main, loaded.Loaded);
             Assert.NotNull(Asset.CacheDic["ui/dep"].Get<Texture2D>());
+            Assert.Equal(2, Asset.CacheDic["ui/dep"].RefObjList.Count);
             Assert.True(File.Exists(Path.Combine(Asset.UNCOMPRESS_DIR, "ui/main")));
 
             AssetCacheData again = null;
@@ -108,6 +117,10 @@ namespace SyvaNex.Tests
             Asset.ReleaseUnusedAssets();
             Assert.False(Asset.CacheDic.ContainsKey("ui/main"));
             Assert.True(loaded.IsDisposed);
+
+            // The last owner letting go after CacheTime takes the entry out of the cache.
+            side.RemoveRef(sideOwner);
+            Assert.False(Asset.CacheDic.ContainsKey("ui/side"));
 
             // The saved uncompressed copy is used when its hash matches the manifest.
             File.Delete(Path.Combine(Asset.INTERNAL_DIR, "ui/main"));
@@ -140,6 +153,13 @@ namespace SyvaNex.Tests
             Assert.Equal(AssetBundle.ToBytes("updated"), File.ReadAllBytes(Path.Combine(Asset.UNCOMPRESS_DIR, "b")));
             Assert.False(File.Exists(Path.Combine(Asset.UNCOMPRESS_DIR, "c")));
             Assert.Equal(3, Asset.UncompressMap.Count);
+
+            // The same instance runs again after the manifest changed.
+            AddBundle("d", "h4");
+            complete = false;
+            all.Run();
+            Assert.True(TestUtil.WaitUntil(() => complete));
+            Assert.Equal("d", progress.Last());
             all.Run();
             all.Stop();
         }

@@ -136,7 +136,7 @@ namespace SyvaNex.Tests
             Assert.Equal("Images/icon", Paths.Get(Paths.EType.ImgRoot, "icon"));
             Assert.Equal("ModuleViews/A/A", Paths.Get(Paths.EType.ModuleViewRoot, "A", "A"));
             Main.IsDev = false;
-            Assert.Equal(Application.streamingAssetsPath + "/Images/icon" + Paths.EXTENSION, Paths.Get(Paths.EType.ImgRoot, "icon"));
+            Assert.Equal("Images/icon" + Paths.EXTENSION, Paths.Get(Paths.EType.ImgRoot, "icon"));
 
             Assert.Equal((int)EDepthGroup.Max, ViewDepthGroup.Parents.Length);
             Assert.Equal("Popup DepthGroup", ViewDepthGroup.Parents[(int)EDepthGroup.Popup].name);

@@ -95,7 +95,16 @@ namespace SyvaNex.Tests
                 RecordLog.ClearUp();
                 Assert.Equal(3, Directory.GetFiles(logDir).Length);
                 Assert.All(Directory.GetFiles(logDir), f => Assert.Equal(0, new FileInfo(f).Length));
+
+                // After a second Init a message is written once; writes come from several threads.
+                RecordLog.MaxSingleFileSize = 30 * 1024 * 1024;
+                Debug.Log("once");
+                System.Threading.Tasks.Parallel.For(0, 1000, i => RecordLog.Write(RecordLog.ELogLevel.Msg, "par", i));
                 RecordLog.Dispose();
+                Debug.Log("after dispose");
+                var text = Encoding.Unicode.GetString(File.ReadAllBytes(msgFile));
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "once"));
+                Assert.Equal(1000, System.Text.RegularExpressions.Regex.Matches(text, @"\] par \d+ \n").Count);
             }
             finally
             {

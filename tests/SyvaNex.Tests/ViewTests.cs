@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using SyvaNex.Unity;
 using UnityEngine;
@@ -25,6 +26,13 @@ namespace SyvaNex.Tests
     }
 
     public class Sheet : BaseChildWindow { }
+
+    public class BagWindow : BaseMainWindow { }
+
+    public class InfoSheet : BaseChildWindow
+    {
+        [ViewBindComponent(ParentPath = "")] public Text UI_Caption;
+    }
 
     public class FirstController : BaseController { }
 
@@ -95,6 +103,13 @@ namespace SyvaNex.Tests
             Frames(3);
             Assert.False(second);
             Assert.Null(ModuleMng.Get(EModule.Second).ViewShowing);
+
+            // A main window closed by the next one before its layout arrives still closes.
+            var loading = ModuleMng.Get(EModule.First).ViewShow();
+            ModuleMng.Get(EModule.Second).ViewShow();
+            Assert.Null(ModuleMng.Get(EModule.First).ViewShowing);
+            Assert.True(Begun("SecondWindow"));
+            Assert.False(loading);
         }
 
         [Fact]
@@ -108,6 +123,9 @@ namespace SyvaNex.Tests
             FramesUntil(() => errors.Count > 0);
             Application.logMessageReceivedThreaded -= onLog;
             Assert.Contains(errors, e => e.Contains("CanvasGroup not found"));
+            var window = ModuleMng.GetModuleShowingView<SecondWindow>(EModule.Second);
+            ModuleMng.Get(EModule.Second).ViewClose();
+            Assert.True(FramesUntil(() => !window));
         }
 
         [Fact]
@@ -213,6 +231,34 @@ namespace SyvaNex.Tests
             Frames(2, mask.ShowTimeout / 2 + 0.1f);
             Assert.Same(home, mask.transform.parent);
             Assert.True(RootGroup.blocksRaycasts);
+        }
+    }
+
+    public class BundleViewTests : UnityTestBase
+    {
+        public BundleViewTests() : base(false) { }
+
+        [Fact]
+        public void MainWindowAndItsChildWindowComeFromABundle()
+        {
+            Host.AddBundleAsset("bagwindow.fassets", Layout("BagWindow"));
+            Host.AddBundleAsset("InfoSheet", Layout("InfoSheet", "Caption"));
+            string path = "moduleviews/bagwindow/bagwindow.fassets", file = Path.Combine(Asset.INTERNAL_DIR, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, FCompress.CompressLZMA(AssetBundle.ToBytes("bagwindow.fassets", "bagwindow.fassets", "InfoSheet")));
+            Asset.RawMap[path] = new Asset.BundleData { Path = path, Hash = "h" };
+
+            ModuleMng.RegisterAndShow(EModule.First, null, typeof(BagWindow), null);
+            Assert.True(FramesUntil(() => ViewEvents.Contains("ViewBeginFinish BagWindow")));
+            var window = ModuleMng.GetModuleShowingView<BagWindow>(EModule.First);
+
+            // An empty object added inactive wakes, and takes its prefab, once it is activated.
+            var empty = new GameObject("empty");
+            empty.SetActive(false);
+            var sheet = window.AddWindow<InfoSheet>(window.Loaded.transform, empty);
+            sheet.gameObject.SetActive(true);
+            Assert.Same(window, sheet.RootView);
+            Assert.Equal("Caption", sheet.UI_Caption.text);
         }
     }
 }

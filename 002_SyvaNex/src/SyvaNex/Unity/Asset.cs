@@ -70,16 +70,17 @@ namespace SyvaNex.Unity
             // entry that this sweep disposes.
             ReleaseUnusedAssets();
             AssetLoader loader;
-            // Requests for a path already loading join its loader. Init runs before this request
-            // is added, and the coroutine paths reach DataList only after a yield, so the request
-            // is still delivered.
+            var data = new AssetLoaderData { Args = args, Call = call, ObjRef = refObj };
+            // Requests for a path already loading join its loader. A new loader takes the request
+            // before Init, since Init can deliver at once (a bad path).
             if (!LoaderDic.TryGetValue(path, out loader))
             {//加载器队列已不存在该加载器
                 loader = new AssetLoader { AssetRelativePath = path, };
                 LoaderDic.Add(path, loader);
+                loader.DataList.Add(data);
                 loader.Init();
             }
-            loader.DataList.Add(new AssetLoaderData { Args = args, Call = call, ObjRef = refObj });
+            else loader.DataList.Add(data);
         }
 
         /// <summary>
@@ -202,7 +203,7 @@ namespace SyvaNex.Unity
         public virtual void RemoveRef(object go)
         {
             RefObjList.Remove(go);
-            TryDispose();
+            if (TryDispose()) Asset.CacheDic.Remove(RelativePath);
         }
 
         public virtual bool TryDispose()
@@ -294,11 +295,10 @@ namespace SyvaNex.Unity
             combine.AddEvent(FSyncCombiner.EEvent.Finish, (e) => LoadMainAsset());
             foreach (string dep in bundleData.Deps)
             {
-                // Dependency loaders reference mAsset, so each dependency stays cached until this
-                // asset is disposed. They are not registered in LoaderDic.
-                AssetLoader depLoader = new AssetLoader { AssetRelativePath = dep, };
-                depLoader.DataList.Add(new AssetLoaderData { Call = OnLoadDepComplete, ObjRef = mAsset, Args = new object[] { combine.AddAsyncHandler() } });
-                depLoader.Init();
+                // A dependency is loaded like any other path, so requests for it share one loader
+                // and one cache entry. mAsset references it, so it stays cached until this asset
+                // is disposed.
+                Asset.Load(mAsset, dep, OnLoadDepComplete, combine.AddAsyncHandler());
             }
         }
 
@@ -384,6 +384,7 @@ namespace SyvaNex.Unity
                 LoadComplete(req.assetBundle);
                 // Saves the decompressed bytes so later loads take the extracted path. SetLength
                 // drops leftover bytes from a longer older file.
+                Directory.CreateDirectory(Path.GetDirectoryName(outPath));
                 using (FileStream fs = File.Open(outPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
                 {
                     fs.SetLength(ms.Length);
@@ -576,6 +577,7 @@ namespace SyvaNex.Unity
         {
             if (mThread != null)
                 throw new Exception("Already Uncompress Assets");
+            mIsStop = false;
             mThread = new Thread(UncompressAll)
             {
                 IsBackground = true,

@@ -105,7 +105,9 @@ namespace SyvaNex.Unity
 
 		protected override void EnableAllInput(bool v)
 		{
-			Panel.blocksRaycasts = false;
+			// Panel is null until the layout has arrived, or when it has no CanvasGroup; the window
+			// still closes.
+			if (Panel != null) Panel.blocksRaycasts = false;
 		}
 	}
 }

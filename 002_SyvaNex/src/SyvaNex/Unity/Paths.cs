@@ -50,13 +50,13 @@ namespace SyvaNex.Unity
 
         /// <summary>
         /// For ImgRoot and "icon", dev mode gives the Resources path "Images/icon". Otherwise the
-        /// result is the streaming assets path, then "Images/icon", then EXTENSION.
+        /// result is the manifest key that Asset takes, relative to its folders: "Images/icon",
+        /// then EXTENSION.
         /// </summary>
         public static string Get(Paths.EType type, params string[] names)
         {
             bool bDev = FUniMain.Inst.IsDev;
             string p = inst.PathTypes[(int)type];
-            if (!bDev) p = GetStreamingAssetsPath() + p;
             p += string.Join("/", names);
             if (!bDev) p += Paths.EXTENSION;
             return p;

@@ -42,6 +42,7 @@ namespace SyvaNex.Unity
         public static ELogLevel LogLevel = ELogLevel.All;
 
         private static Dictionary<ELogLevel, FileStream> mFiles = new Dictionary<ELogLevel, FileStream>();
+        private static object mLocker = new object();
 
         /// <summary>
         /// 日志文件命名的日期格式, 使用 System.DateTime.Now.ToString(string) 生成字符串
@@ -109,43 +110,47 @@ namespace SyvaNex.Unity
 		/// <param name="args">日志参数</param>
 		public static void Write(ELogLevel level, params object[] args)
 		{
-            // 记录日志
-            if (FUtils.HexIf(LogLevel, level, true))
+            // Messages arrive from any thread (logMessageReceivedThreaded), so writes take turns.
+            lock (mLocker)
             {
-                // Throws KeyNotFoundException for None or All, since only Msg, Warn and Error have
-                // streams.
-                FileStream fs = mFiles[level];
-
-                string str = FUtils.StrFormatWithDate(args) + "\n";
-                // UTF-16 encoding, so each character takes at least two bytes toward
-                // MaxSingleFileSize.
-                byte[] bytes = Encoding.Unicode.GetBytes(str);
-
-                // 防溢出检测:
-                // 如果当前日志文件大小+即将写入的数据的长度超过单个文件最大大小限制
-                // 则将大文件的部分数据读到内存:OverwritingBufferSize,然后写回文件
-                if (fs.Position + bytes.Length > MaxSingleFileSize)
+                // 记录日志
+                if (FUtils.HexIf(LogLevel, level, true))
                 {
-                    // Shifts the content toward the start by bytes.Length so the oldest data is
-                    // dropped and the new entry fits at the end.
-                    fs.Position = 0;
+                    // Throws KeyNotFoundException for None or All, since only Msg, Warn and Error
+                    // have streams.
+                    FileStream fs = mFiles[level];
 
-                    var buf = new byte[FMath.Min(fs.Length - bytes.Length, OverwritingBufferSize)];
+                    string str = FUtils.StrFormatWithDate(args) + "\n";
+                    // UTF-16 encoding, so each character takes at least two bytes toward
+                    // MaxSingleFileSize.
+                    byte[] bytes = Encoding.Unicode.GetBytes(str);
 
-                    // Each pass moves buf.Length bytes back by bytes.Length; for example with 100
-                    // new bytes, bytes 100 to 30819 move to 0 to 30719 on the first pass.
-                    while (fs.Position < fs.Length - bytes.Length)
+                    // 防溢出检测:
+                    // 如果当前日志文件大小+即将写入的数据的长度超过单个文件最大大小限制
+                    // 则将大文件的部分数据读到内存:OverwritingBufferSize,然后写回文件
+                    if (fs.Position + bytes.Length > MaxSingleFileSize)
                     {
-                        // 移动一份buffer数据长度的数据到内存再读取并写回到文件
-                        fs.Position += bytes.Length;
-                        int readLength = fs.Read(buf, 0, buf.Length);
-                        // 倒退到上次的读取起点开始写入
-                        fs.Position -= bytes.Length + readLength;
-                        fs.Write(buf, 0, readLength);
-                    }
-                }
+                        // Shifts the content toward the start by bytes.Length so the oldest data
+                        // is dropped and the new entry fits at the end.
+                        fs.Position = 0;
 
-                fs.Write(bytes, 0, bytes.Length);
+                        var buf = new byte[FMath.Min(fs.Length - bytes.Length, OverwritingBufferSize)];
+
+                        // Each pass moves buf.Length bytes back by bytes.Length; for example with
+                        // 100 new bytes, bytes 100 to 30819 move to 0 to 30719 on the first pass.
+                        while (fs.Position < fs.Length - bytes.Length)
+                        {
+                            // 移动一份buffer数据长度的数据到内存再读取并写回到文件
+                            fs.Position += bytes.Length;
+                            int readLength = fs.Read(buf, 0, buf.Length);
+                            // 倒退到上次的读取起点开始写入
+                            fs.Position -= bytes.Length + readLength;
+                            fs.Write(buf, 0, readLength);
+                        }
+                    }
+
+                    fs.Write(bytes, 0, bytes.Length);
+                }
             }
         }
 
@@ -209,6 +214,7 @@ namespace SyvaNex.Unity
 
         public static void Dispose()
         {
+            UnityEngine.Application.logMessageReceivedThreaded -= OnLogHandler;
             foreach (FileStream fileStream in mFiles.Values)
             {
                 fileStream.Close();

@@ -58,7 +58,7 @@ namespace SyvaNex.Unity
 				var cache = Asset.FindRefObjCache(RootView.gameObject, null);
 				if (!cache.Bundle.Contains(curType.Name)) throw new Exception("not found child view : " + curType.Name);
 
-				FUniUtils.AddChild<GameObject>(cache.Get<GameObject>(curType.Name), transform);
+				Loaded = FUniUtils.AddChild<GameObject>(cache.Get<GameObject>(curType.Name), transform);
 			}
 
 			OnLoadAssetComplete(null, null);
