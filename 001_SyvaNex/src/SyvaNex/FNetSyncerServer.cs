@@ -70,8 +70,8 @@ namespace SyvaNex
 
                             //下发: the objects held go to a client once, with its first object; later
                             // ones reach it by the forward below
-                            FBytes bytes = new FBytes( 32 );
                             if( isFirstObj ) {
+                                FBytes bytes = new FBytes( 32 );
                                 foreach( KeyValuePair<uint , FNetSyncHandle> kvp in NetSyncHandles ) {
                                     if( kvp.Key == uid ) continue;
                                     bytes.Write( (byte)FNetSyncer.ENetSyncType.CreateSyncObj );
