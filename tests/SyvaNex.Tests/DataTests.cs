@@ -59,6 +59,30 @@ namespace SyvaNex.Tests
             var heroes = FBytes.Decode<List<Hero>>(FBytes.Encode(new List<Hero> { new Hero { Name = "a" }, new Hero { Name = "b" } }).Also(b => b.Pos = 0));
             Assert.Equal("b", heroes[1].Name);
             Assert.Equal(new object[] { 1, "a" }, FBytes.Decode<object[]>(FBytes.Encode(new object[] { 1, "a" }).Also(b => b.Pos = 0)));
+            // A type the bytes name is made only from added assemblies or built-in values.
+            Assert.ThrowsAny<Exception>(() => FBytes.Decode<object[]>(FBytes.Encode(new object[] { new System.Text.StringBuilder() }).Also(b => b.Pos = 0)));
+        }
+
+        class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
+        }
+
+        [Fact]
+        public void CopyContactAndStreamReadKeepTheData()
+        {
+            var dest = new FBytes(new byte[] { 1, 2, 3, 4, 5 });
+            new FBytes(new byte[] { 9 }).CopyTo(dest, 0, 1, 1);
+            Assert.Equal(new byte[] { 1, 9, 3, 4, 5 }, dest.GetRealSizeBytes());
+
+            dest.Pos = 0;
+            dest.ReadByte();
+            dest.Contact(new FBytes(new byte[] { 6 }));
+            Assert.Equal(new byte[] { 1, 9, 3, 4, 5, 6 }, dest.GetRealSizeBytes());
+
+            dest.FromStreamRead(new TrickleStream(new byte[] { 7, 8, 9, 10, 11 }), 1, 10);
+            Assert.Equal(new byte[] { 8, 9, 10, 11 }, dest.GetRealSizeBytes());
         }
     }
 
@@ -133,6 +157,9 @@ namespace SyvaNex.Tests
             Assert.Equal("A", FIO.ReadString(Path.Combine(dest, "a.txt")));
             Assert.Equal(new byte[] { 66 }, FIO.ReadBytes(Path.Combine(dest, "sub", "b.txt")));
             Assert.False(File.Exists(Path.Combine(dest, "skip.meta")));
+            // A source given with a trailing separator copies into dest all the same.
+            FIO.CopyDir(src + Path.DirectorySeparatorChar, dest);
+            Assert.Equal("A", FIO.ReadString(Path.Combine(dest, "a.txt")));
             Assert.Equal(new[] { 3, 3 }, progress);
 
             FIO.ClearDir(dest);

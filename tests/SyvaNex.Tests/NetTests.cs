@@ -102,6 +102,36 @@ namespace SyvaNex.Tests
         }
 
         [Fact]
+        public void ServerClosesBrokenClientsAndKeepsAccepting()
+        {
+            Func<string, int> count = entry => mServerLog.Count(e => e == entry);
+            Func<Socket> connect = () => { var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp); s.Connect("127.0.0.1", mPort); return s; };
+
+            // A client that breaks off inside a packet head is closed.
+            var partial = connect();
+            partial.Send(new byte[] { 100, 0, 5 });
+            partial.Shutdown(SocketShutdown.Send);
+            Assert.True(TestUtil.WaitUntil(() => count("ClientClose") == 1));
+
+            // A head whose body is past MaxDataLength closes the client; it sends nothing more.
+            var tooLong = connect();
+            tooLong.Send(BitConverter.GetBytes((ushort)100).Concat(BitConverter.GetBytes(256 << 20)).Concat(BitConverter.GetBytes((ushort)0)).ToArray());
+            Assert.True(TestUtil.WaitUntil(() => count("ClientClose") == 2));
+            Assert.Contains("ServerNetError", mServerLog);
+
+            // A client reset before the server takes it from the backlog does not stop accepting.
+            var hold = new System.Threading.ManualResetEventSlim();
+            mServer.AddEvent(FNetServer.EEvent.ClientConnect, e => hold.Wait(5000), true);
+            var first = connect();
+            var gone = connect();
+            gone.LingerState = new LingerOption(true, 0);
+            gone.Close();
+            hold.Set();
+            var next = connect();
+            Assert.True(TestUtil.WaitUntil(() => count("ClientConnect") == 4));
+        }
+
+        [Fact]
         public void ClientConnectsSendsReceivesAndBeatsTheHeart()
         {
             mServer.AddEvent(FNetServer.EEvent.ReceiveData, e =>

@@ -18,6 +18,18 @@ namespace SyvaNex.Tests
         public void Say(string words) => Said = words;
     }
 
+    public class SyncPoint { [FNetSyncMember] public int X; }
+
+    public class SyncPath : IFNetSyncObj
+    {
+        public uint Uid { get; set; }
+        public bool IsDisposed { get; set; }
+        public void Dispose() => IsDisposed = true;
+
+        [FNetSyncMember] public SyncPoint From;
+        [FNetSyncMember] public SyncPoint To;
+    }
+
     public class SyncTests : IDisposable
     {
         readonly int mPort = TestUtil.FreePort();
@@ -102,12 +114,27 @@ namespace SyvaNex.Tests
             var bytes = new FBytes(32);
             bytes.WriteInteger(handle.SyncFieldDic.Keys.Single());
             FBytes.Encode(9, bytes);
-            while (bytes.Length < bytes.Buffer.Length - 1) FBytes.Encode(0, bytes);
-            if (bytes.Length < bytes.Buffer.Length) bytes.Write((byte)0);
+            bytes.Trim();
             bytes.Pos = 0;
             handle.OnReceiveSync(bytes);
             Assert.Equal(9, box.Hp);
             Assert.Equal(bytes.Length, bytes.Pos);
+        }
+
+        [Fact]
+        public void TwoMembersOfOneTypeSyncApart()
+        {
+            var path = new SyncPath { Uid = 3 };
+            var handle = new FNetSyncHandle(path);
+            var bytes = new FBytes();
+            foreach (var field in handle.SyncFieldDic)
+            {
+                bytes.WriteInteger(field.Key);
+                FBytes.Encode(field.Value.MemberBindObj == path.From ? 1 : 2, bytes);
+            }
+            bytes.Pos = 0;
+            handle.OnReceiveSync(bytes);
+            Assert.Equal(new[] { 1, 2 }, new[] { path.From.X, path.To.X });
         }
     }
 }

@@ -41,6 +41,12 @@ namespace SyvaNex.Tests
             FUtils.DicToObjFields(new Dictionary<string, object> { { "hp", 9L }, { "big", 5 }, { "none", 1 } }, dest);
             Assert.Equal(9, dest.Hp);
             Assert.Equal(5L, dest.Big);
+            // Null values copy as null.
+            FUtils.CopyObjFields(new Named { Arr = null }, dest);
+            Assert.Null(dest.Arr);
+            FUtils.DicToObjFields(new Dictionary<string, object> { { "name", null }, { "hp", 4 } }, dest);
+            Assert.Null(dest.Name);
+            Assert.Equal(4, dest.Hp);
 
             Assert.Equal("hi Ann, 3", FUtils.ReplaceStrWithBindObj(src, "hi {$Name}, {$Hp}"));
             Assert.Throws<Exception>(() => FUtils.ReplaceStrWithBindObj(src, "{$Nope}"));
@@ -75,6 +81,10 @@ namespace SyvaNex.Tests
             var array = Enumerable.Range(0, 20).ToArray();
             FUtils.arrayRamdom(array);
             Assert.Equal(Enumerable.Range(0, 20), array.OrderBy(i => i));
+            // Every order of three items is about equally likely (1/6 each, 4500 of 27000).
+            var orders = Enumerable.Range(0, 27000).Select(i => { var three = new[] { 0, 1, 2 }; FUtils.arrayRamdom(three); return string.Concat(three); })
+                .Concat(Enumerable.Range(0, 27000).Select(i => { var three = new List<int> { 0, 1, 2 }; FUtils.listRamdom(three); return "L" + string.Concat(three); }));
+            Assert.All(orders.GroupBy(order => order), order => Assert.InRange(order.Count(), 4200, 4800));
 
             string dir = TestUtil.NewDir(), file = Path.Combine(dir, "a.txt");
             File.WriteAllText(file, "añb", Encoding.Unicode);

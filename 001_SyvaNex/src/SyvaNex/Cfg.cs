@@ -63,7 +63,8 @@ namespace SyvaNex
         public static void Reinit(string cfgDBPath)
         {
             // Both files are deleted first, so Init takes the empty branch and starts a fresh
-            // index.
+            // index. A content file this process holds open is closed before its delete.
+            mCfgFs?.Close();
             File.Delete(cfgDBPath + EXTENSION_CONTENT);
             File.Delete(cfgDBPath + EXTENSION_HEAD);
             Init(cfgDBPath);
@@ -84,8 +85,9 @@ namespace SyvaNex
             mReadBytesCache = new FBytes(32);
             CfgDBPath = cfgDBPath;
 
-            // The content file stays open until Dispose. FileShare.Read lets other handles read
-            // but not write it.
+            // The content file stays open until Dispose or the next Init. FileShare.Read lets other
+            // handles read but not write it.
+            mCfgFs?.Close();
             mCfgFs = File.Open(CfgDBPath + EXTENSION_CONTENT, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
 
             FileInfo headFileInfo = new FileInfo(cfgDBPath + EXTENSION_HEAD);

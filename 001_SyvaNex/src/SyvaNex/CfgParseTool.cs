@@ -52,9 +52,9 @@ namespace SyvaNex
                     {
                         
                         object value = v;
-                        // Until a nonzero sid is set, each value found is read as a string sid.
-                        // Later columns use strList[j - 1] because index 0 is the sid.
-                        if (sid==0)
+                        // Column 0 is the sid, read from a string; a row without one stays at sid 0,
+                        // which Write refuses. Later columns use strList[j - 1].
+                        if (j == 0)
                         {
                             sid = ((string) v).ToUInt();
                             value = sid;

@@ -88,8 +88,10 @@ namespace SyvaNex
         {
             AllocateMore(count);
             if (stream.Position != startPos) stream.Position = startPos;
-            stream.Read(Buffer, 0, count);
-            Pos = 0; Length = count;
+            // Read may return fewer bytes than asked, so it is called until count or the stream's end.
+            int read = 0, n;
+            while (read < count && (n = stream.Read(Buffer, read, count - read)) > 0) read += n;
+            Pos = 0; Length = read;
         }
 
         /// <summary>
@@ -129,6 +131,7 @@ namespace SyvaNex
         /// <param name="bytes"></param>
         public void Contact(FBytes bytes)
         {
+            Pos = Length;
             Add(bytes.GetRealSizeBytes());
         }
         /// <summary>
@@ -141,7 +144,7 @@ namespace SyvaNex
         public void CopyTo(FBytes destBytes, int srcIndex, int destIndex, int copyCount)
         {
             destBytes.AllocateMore(destIndex + copyCount);
-            destBytes.Length += copyCount - (destBytes.Length - destIndex);
+            if (destIndex + copyCount > destBytes.Length) destBytes.Length = destIndex + copyCount;
             System.Buffer.BlockCopy(Buffer, srcIndex, destBytes.Buffer, destIndex, copyCount);
         }
         /// <summary>
@@ -476,6 +479,7 @@ namespace SyvaNex
             {
                 var typeName = bytes.ReadStr();
                 var type = SyvaNex.Runtime.GetType(typeName, false);
+                if (!IsDecodableType(type)) throw new System.Exception("FBytes Decode type not allowed : " + typeName);
                 v = DecodeRead(bytes, type);
             }
             else if (t.IsArray)
@@ -513,5 +517,17 @@ namespace SyvaNex
             return v;
         }
 
+        /// <summary>
+        /// A type named by the bytes is created only when it is a primitive, string, object or enum,
+        /// an array, List or Dictionary of such types, or a type of an assembly added to Runtime.
+        /// </summary>
+        private static bool IsDecodableType(System.Type t)
+        {
+            if (t == null) return false;
+            if (t.IsArray) return IsDecodableType(t.GetElementType());
+            if (t.IsGenericType && !System.Array.TrueForAll(t.GetGenericArguments(), IsDecodableType)) return false;
+            if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>) || t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.Dictionary<,>))) return true;
+            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(object) || SyvaNex.Runtime.AssemblyList.Contains(t.Assembly);
+        }
     }
 }

@@ -131,7 +131,7 @@ namespace SyvaNex
                 }
 
                 string newFilePath = filePath.Substring(src.Length);
-                string newDestFilePath = dest + newFilePath;
+                string newDestFilePath = Path.Combine(dest, newFilePath.TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 string dir = Path.GetDirectoryName(newDestFilePath);
                 if (!Directory.Exists(dir))
                 {

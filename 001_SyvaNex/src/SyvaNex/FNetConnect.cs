@@ -145,21 +145,26 @@ namespace SyvaNex
         
         public void Send(ushort cmd, FBytes bytes, uint waitingMillisecond = 3000u)
         {
-            if (Sock == null || !Sock.Connected) return;
-
-            //添加数据包头
-            if (bytes == null) bytes = new FBytes(PACKAGE_HEAD_LENGTH);
-            var length = bytes.Length;
-            bytes.SetPosAndOffsetBuffer(0, PACKAGE_HEAD_LENGTH); //方式写入1.数据太长目前2个字节不合适 2.多线程操作时pos会被修改并不是发送时的数据的位置 会被移动，导致发送的数据有错误
-            bytes.Write(cmd);
-            bytes.Write(length);
-            bytes.Write(mPackIndex++);//写入请求索引, 便于前后端数据错乱时快速找出哪个数据没同步
-            Sock.Send(bytes.Buffer, bytes.Length, SocketFlags.None);
-            if (waitingMillisecond != 0)
+            // Close (from the receive thread too) and the reply's removal from mSendWaitingDic
+            // take the same lock, so a send never meets a socket closed halfway.
+            lock (Locker)
             {
-                mSendWaitingDic.Add(mPackIndex, new SendNetData { Cmd = cmd, Id = mPackIndex - 1, SendTimestamp = mNowMillisecond, Timeout = waitingMillisecond });
+                if (Sock == null || !Sock.Connected) return;
+
+                //添加数据包头
+                if (bytes == null) bytes = new FBytes(PACKAGE_HEAD_LENGTH);
+                var length = bytes.Length;
+                bytes.SetPosAndOffsetBuffer(0, PACKAGE_HEAD_LENGTH); //方式写入1.数据太长目前2个字节不合适 2.多线程操作时pos会被修改并不是发送时的数据的位置 会被移动，导致发送的数据有错误
+                bytes.Write(cmd);
+                bytes.Write(length);
+                bytes.Write(mPackIndex++);//写入请求索引, 便于前后端数据错乱时快速找出哪个数据没同步
+                Sock.Send(bytes.Buffer, bytes.Length, SocketFlags.None);
+                if (waitingMillisecond != 0)
+                {
+                    mSendWaitingDic.Add(mPackIndex, new SendNetData { Cmd = cmd, Id = mPackIndex - 1, SendTimestamp = mNowMillisecond, Timeout = waitingMillisecond });
+                }
+                DispatchAsyncEvent(EEvent.SendData, FNetEventParams.Create(this, 0, bytes)); //派发发送事件
             }
-            DispatchAsyncEvent(EEvent.SendData, FNetEventParams.Create(this, 0, bytes)); //派发发送事件
         }
         
         public void Close()

@@ -72,6 +72,8 @@ namespace SyvaNex
 
         // 心跳包指令
         public ushort HeartCmd = 1;
+        ///<summary> 数据包体最大长度 | 超出或为负的包头关闭该客户端 </summary>
+        public int MaxDataLength = 16 * 1024 * 1024;
         ///<summary> 静态线程锁对象 | 多线程访问客户端连接时需要锁 | (lock Locker) { 操作共享资源 }</summary>
         static internal object Locker = new object();
         public int Port = 0;
@@ -211,6 +213,8 @@ namespace SyvaNex
             catch( Exception e )
             {
                 Debug.WriteLine( e.Message );
+                // 继续监听下一个客户端 (Disconnect 后 ServerSocket 为 null)
+                lock( Locker ) ServerSocket?.BeginAccept( ClientListen , ServerSocket );
             }
         }
         /// <summary> 客户端连接时执行 </summary>
@@ -250,7 +254,7 @@ namespace SyvaNex
                 int datalen = client.Sock.EndReceive( ar );
                 client.ReadedLength += datalen;
 
-                if( client.ReadedLength == 0 ) // 客户端连接关闭
+                if( datalen == 0 ) // 客户端连接关闭
                 {
                     Debug.WriteLine( "Client Close" );
                     ClientClose( client );
@@ -268,6 +272,7 @@ namespace SyvaNex
                     client.Cmd = BitConverter.ToUInt16( client.DataBytes , 0 );
                     // 获取数据包长度
                     client.ReadMaxLength = BitConverter.ToInt32( client.DataBytes , 2 );
+                    if( client.ReadMaxLength < 0 || client.ReadMaxLength > MaxDataLength ) throw new Exception( "Pack Length Error    " + client );
                     //反序列化包头中包序号
                     ushort packIndex = BitConverter.ToUInt16( client.DataBytes , 6 );
                     if( !CheckPackIndex( client , packIndex ) )

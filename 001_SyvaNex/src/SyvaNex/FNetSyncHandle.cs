@@ -24,7 +24,7 @@ namespace SyvaNex
             public Type MemberType;
             public ushort SyncDelay;
             public ulong LastSendTime;
-            public override string ToString() => "SyncField[" + MemberType.Name + "." + Field.Name + "]";
+            public override string ToString() => "SyncField[" + MemberType.Name + "." + ( Field != null ? Field.Name : Prop.Name ) + "]";
         }
         //初始化反射申明
         public static BindingFlags BindingAttr = BindingFlags.Public | BindingFlags.Instance;
@@ -41,7 +41,8 @@ namespace SyvaNex
             AddSyncFields( bindObj , bindObjType , bindObjType.GetFields( BindingAttr ) );
             AddSyncFields( bindObj , bindObjType , bindObjType.GetProperties( BindingAttr ) );
         }
-        public void AddSyncFields( object bindObj , Type objType , MemberInfo[] members )
+        /// <param name="memberPath">自定义类型成员的路径, 使同类型的两个成员的子成员Id不同</param>
+        public void AddSyncFields( object bindObj , Type objType , MemberInfo[] members , string memberPath = "" )
         {
             var attrType = typeof( FNetSyncMemberAttribute );
             foreach( var fieldInfo in members )
@@ -82,7 +83,7 @@ namespace SyvaNex
                             syncInfo.SyncDelay = 40;    //25FPS
                             break;
                     }
-                    uint uid = FUtils.Md5Number( BindObj.Uid.ToString() + objType.Name + fieldInfo.Name );
+                    uint uid = FUtils.Md5Number( BindObj.Uid.ToString() + memberPath + objType.Name + fieldInfo.Name );
                     SyncFieldDic.Add( uid , syncInfo );
                     SyncFieldList.Add( uid );
                 }
@@ -97,8 +98,8 @@ namespace SyvaNex
 
                     Type memberType = member.GetType();
                     //递归引用类型的子对象
-                    AddSyncFields( member , memberType , memberType.GetFields( BindingAttr ) );   //这里不支持内部引用自己的类型了= =
-                    AddSyncFields( member , memberType , memberType.GetProperties( BindingAttr ) );
+                    AddSyncFields( member , memberType , memberType.GetFields( BindingAttr ) , memberPath + fieldInfo.Name + "." );   //这里不支持内部引用自己的类型了= =
+                    AddSyncFields( member , memberType , memberType.GetProperties( BindingAttr ) , memberPath + fieldInfo.Name + "." );
                 }
             }
         }
@@ -112,8 +113,8 @@ namespace SyvaNex
                     uint id = (uint)bytes.ReadInteger();
                     FieldSyncInfo syncInfo;
                     if( !SyncFieldDic.TryGetValue( id , out syncInfo ) ) {
-                        //接收到了一个未初始化的ObjAttrField Id
-                        continue;
+                        //接收到了一个未初始化的ObjAttrField Id: 其值的类型和长度未知, 余下的数据不再读取
+                        break;
                     }
                     object value = FBytes.Decode( bytes , syncInfo.MemberType );
                     if( syncInfo.Field != null ) syncInfo.Field.SetValue( syncInfo.MemberBindObj , value );

@@ -45,12 +45,17 @@ namespace SyvaNex
             ushort handleIndex = 0;
             while( this.Net != null ) {
                 while( !this.Net.IsDisposed && this.Net.IsConnected && mSendSyncHandles != null ) {
-                    int count = mSendSyncHandles.Count;
-                    if( count > 0 ) {
-                        if( handleIndex >= count ) handleIndex = 0;
-                        mSendSyncHandles[handleIndex].SendSync( Net , FDateTimeUtils.LocalTimestampMilliseconds , true , null );
-                        handleIndex++;
+                    // 列表由主线程增删, 取出句柄时加锁, 发送在锁外
+                    FNetSyncHandle handle = null;
+                    lock( mSendSyncHandles ) {
+                        int count = mSendSyncHandles.Count;
+                        if( count > 0 ) {
+                            if( handleIndex >= count ) handleIndex = 0;
+                            handle = mSendSyncHandles[handleIndex];
+                            handleIndex++;
+                        }
                     }
+                    handle?.SendSync( Net , FDateTimeUtils.LocalTimestampMilliseconds , true , null );
                     Thread.Sleep( 30 );
                 }
                 Thread.Sleep( 50 );
@@ -85,7 +90,7 @@ namespace SyvaNex
         {
             if( mNetSyncHandles != null ) {
                 mNetSyncHandles.Clear();
-                mSendSyncHandles.Clear();
+                lock( mSendSyncHandles ) mSendSyncHandles.Clear();
             }
         }
         private void OnConnected( FEventParams arg0 )
@@ -161,7 +166,7 @@ namespace SyvaNex
             if( Net == null || !Net.IsConnected || Net.IsDisposed ) throw new Exception( "Not Connected" );
             FNetSyncHandle syncHandle = new FNetSyncHandle( bindObj );
             mNetSyncHandles.Add( syncHandle.BindObj.Uid , syncHandle );
-            mSendSyncHandles.Add( syncHandle );
+            lock( mSendSyncHandles ) mSendSyncHandles.Add( syncHandle );
             FBytes bytes = new FBytes( 32 );
             //InbjectSyncNetCmd
             bytes.Write( (byte)ENetSyncType.CreateSyncObj );
@@ -178,7 +183,7 @@ namespace SyvaNex
                     bytes.Write( (byte)ENetSyncType.RemoveSyncObj );
                     bytes.WriteInteger( bindObj.Uid );
                     Net.Send( NetSyncCmd , bytes , 0 );
-                    mSendSyncHandles.RemoveAt( i );
+                    lock( mSendSyncHandles ) mSendSyncHandles.RemoveAt( i );
                     break;
                 }
             }

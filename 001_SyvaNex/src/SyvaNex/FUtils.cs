@@ -54,8 +54,8 @@ namespace SyvaNex
         #endregion
         #region Array
         /// <summary>
-        /// Shuffles the list in place. Each position is swapped with a random index from the whole
-        /// list. An empty list is left unchanged.
+        /// Shuffles the list in place. Each position is swapped with a random index from itself to
+        /// the end, so every order is equally likely. An empty list is left unchanged.
         /// </summary>
         public static void listRamdom<T>(List<T> arr)
         {
@@ -66,7 +66,7 @@ namespace SyvaNex
             T t;
             for (int i = 0; i < arr.Count; i++)
             {
-                w = rd.Next(0, arr.Count);
+                w = rd.Next(i, arr.Count);
                 // Swapping an element with itself changes nothing, so that case is skipped.
                 if (w != i)
                 {
@@ -87,7 +87,7 @@ namespace SyvaNex
             T t;
             for (int i = 0; i < arr.Length; i++)
             {
-                w = rd.Next(0, arr.Length);
+                w = rd.Next(i, arr.Length);
                 if (w != i)
                 {
                     t = arr[i];
@@ -324,7 +324,7 @@ namespace SyvaNex
                 if (destField != null && destField.FieldType == srcField.FieldType)
                 {
                     var v = srcField.GetValue(src);
-                    if (destField.FieldType.IsArray)
+                    if (destField.FieldType.IsArray && v != null)
                     {
                         // The array is cloned so dest does not share the array instance with src.
                         // The elements themselves are still shared.
@@ -353,7 +353,7 @@ namespace SyvaNex
                 var destField = destType.GetField(v.Key.ToString(), bindingFlags);
                 if (destField != null)
                 {
-                    if (destField.FieldType == v.Value.GetType())
+                    if (v.Value == null || destField.FieldType == v.Value.GetType())
                     {
                         destField.SetValue(dest, v.Value);
                     }
