@@ -128,6 +128,15 @@ namespace SyvaNex.Tests
             Asset.Load(null, "ui/main", (cache, args) => fromCopy = cache);
             Assert.True(FramesUntil(() => fromCopy != null));
             Assert.Same(main, fromCopy.Loaded);
+
+            // A listed bundle whose file is missing calls back with nothing and is not extracted.
+            AddBundle("ui/lost", "h4");
+            File.Delete(Path.Combine(Asset.INTERNAL_DIR, "ui/lost"));
+            AssetCacheData lost = null;
+            Asset.Load(null, "ui/lost", (cache, args) => lost = cache);
+            Assert.True(FramesUntil(() => lost != null));
+            Assert.Null(lost.Loaded);
+            Assert.False(Asset.UncompressMap.ContainsKey("ui/lost"));
         }
 
         [Fact]

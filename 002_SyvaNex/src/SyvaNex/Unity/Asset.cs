@@ -190,6 +190,7 @@ namespace SyvaNex.Unity
         public static float CacheTime = 1f;         //当前资源没有被引用缓存时间，过了这个时间被自动销毁
         public HashSet<object> RefObjList = new HashSet<object>();  //缓存引用的对象的集合
         internal AssetBundle Bundle; //缓存的Bundle资源
+        internal Stream BundleStream; //Bundle读取的流, 卸载Bundle后关闭
         public string RelativePath; //路径
         public Object Loaded;  //缓存的资源
         public float StartTime;     //缓存加载开始时间
@@ -249,6 +250,7 @@ namespace SyvaNex.Unity
             // destroys objects loaded from the bundle.
             if (!FUniMain.Inst.IsDev)
                 Bundle.Unload(true);
+            BundleStream?.Dispose();
         }
     }
 
@@ -327,7 +329,8 @@ namespace SyvaNex.Unity
         private bool IsHaveUncompressAsset()
         {
             Asset.BundleData existsData;
-            if (!Asset.UncompressMap.TryGetValue(AssetRelativePath, out existsData)) return false;
+            lock (Asset.UncompressMap)
+                if (!Asset.UncompressMap.TryGetValue(AssetRelativePath, out existsData)) return false;
             // The caller has already checked that RawMap holds this path.
             if (Asset.RawMap[AssetRelativePath].Hash != existsData.Hash) return false;//或者本地版本比清单旧
             return true;
@@ -371,42 +374,49 @@ namespace SyvaNex.Unity
 
         private IEnumerator LoadCompressAsset(string path, string outPath)
         {
-            using (MemoryStream ms = new MemoryStream())
+            // The bundle reads from its stream until it is unloaded, so the cache entry closes it.
+            MemoryStream ms = new MemoryStream();
+            mAsset.BundleStream = ms;
+            // Decompresses into memory and polls, so the main thread is not blocked.
+            using (Task task = FCompress.UncompressLZMAAsync(path, ms))
             {
-                // Decompresses into memory and polls, so the main thread is not blocked.
-                using (Task task = FCompress.UncompressLZMAAsync(path, ms))
+                while (!task.IsCompleted) yield return 0;
+                // A missing or broken file loads nothing and is not recorded as extracted.
+                if (task.IsFaulted)
+                {
+                    ErrorPath();
+                    yield break;
+                }
+            }
+
+            var req = AssetBundle.LoadFromStreamAsync(ms);
+            yield return req;//解压用的是Task属于多线程，所以此处加载要在解压后
+            LoadComplete(req.assetBundle);
+            // Saves the decompressed bytes so later loads take the extracted path. SetLength
+            // drops leftover bytes from a longer older file.
+            Directory.CreateDirectory(Path.GetDirectoryName(outPath));
+            using (FileStream fs = File.Open(outPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+            {
+                fs.SetLength(ms.Length);
+                fs.Seek(0, SeekOrigin.Begin);
+                using (Task task = fs.WriteAsync(ms.ToArray(), 0, (int)ms.Length))
                 {
                     while (!task.IsCompleted) yield return 0;
                 }
-
-                var req = AssetBundle.LoadFromStreamAsync(ms);
-                yield return req;//解压用的是Task属于多线程，所以此处加载要在解压后
-                LoadComplete(req.assetBundle);
-                // Saves the decompressed bytes so later loads take the extracted path. SetLength
-                // drops leftover bytes from a longer older file.
-                Directory.CreateDirectory(Path.GetDirectoryName(outPath));
-                using (FileStream fs = File.Open(outPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
-                {
-                    fs.SetLength(ms.Length);
-                    fs.Seek(0, SeekOrigin.Begin);
-                    using (Task task = fs.WriteAsync(ms.ToArray(), 0, (int)ms.Length))
-                    {
-                        while (!task.IsCompleted) yield return 0;
-                    }
-                    // The path is recorded as extracted only after the write has finished.
-                    Asset.UncompressMap[AssetRelativePath] = Asset.RawMap[AssetRelativePath];
-                }
+                // The path is recorded as extracted only after the write has finished.
+                lock (Asset.UncompressMap) Asset.UncompressMap[AssetRelativePath] = Asset.RawMap[AssetRelativePath];
             }
         }
 
         private IEnumerator LoadUncompressAsset(string path)
         {
-            using (FileStream fs = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-            {
-                var req = AssetBundle.LoadFromStreamAsync(fs);
-                yield return req;
-                LoadComplete(req.assetBundle);
-            }
+            FileStream fs = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            var req = AssetBundle.LoadFromStreamAsync(fs);
+            yield return req;
+            // The bundle reads from fs until it is unloaded, so the cache entry closes it.
+            if (req.assetBundle != null) mAsset.BundleStream = fs;
+            else fs.Dispose();
+            LoadComplete(req.assetBundle);
         }
 
         /// <summary>
@@ -552,17 +562,21 @@ namespace SyvaNex.Unity
                     break;
                 }
 
-                // Items already extracted with the same hash are skipped.
-                if (Asset.UncompressMap.ContainsKey(item.Path) && Asset.UncompressMap[item.Path].Hash == item.Hash)
-                {//Hash相同
-                    continue;
+                // Items already extracted with the same hash are skipped. The map is shared with
+                // the loaders on the main thread.
+                lock (Asset.UncompressMap)
+                {
+                    if (Asset.UncompressMap.ContainsKey(item.Path) && Asset.UncompressMap[item.Path].Hash == item.Hash)
+                    {//Hash相同
+                        continue;
+                    }
                 }
 
                 // Counts only items extracted so far against all manifest entries. For example,
                 // with 10 entries and 4 up to date, the last Progress reports 5/10 = 0.5.
                 Prog = (float)count / max;
                 UncompressItem(item.Path);
-                Asset.UncompressMap[item.Path] = item;
+                lock (Asset.UncompressMap) Asset.UncompressMap[item.Path] = item;
                 ++count;
             }
 

@@ -82,7 +82,7 @@ namespace SyvaNex.Unity
 		{
 			base.OnLoadAssetComplete(asset, args);
 
-			Panel = Loaded.GetComponent<CanvasGroup>();
+			Panel = Loaded != null ? Loaded.GetComponent<CanvasGroup>() : null;
 			// A main window's loaded content must carry a CanvasGroup, which is used for input
 			// blocking.
 			if (Panel == null) throw new System.Exception("CanvasGroup not found in Main Window View " + name);
@@ -107,7 +107,7 @@ namespace SyvaNex.Unity
 		{
 			// Panel is null until the layout has arrived, or when it has no CanvasGroup; the window
 			// still closes.
-			if (Panel != null) Panel.blocksRaycasts = false;
+			if (Panel != null) Panel.blocksRaycasts = v;
 		}
 	}
 }

@@ -79,10 +79,11 @@ namespace SyvaNex.Unity
                         }
 
                         var field = type.GetField(cmds[0]);
-                        if(field != null)
+                        if(field != null && cmds.Length > 1)
                         {
                             // Setting a field or property needs a value after the member name,
-                            // converted to the member's type.
+                            // converted to the member's type; without one the text goes to
+                            // DebugCmdCallback.
                             field.SetValue(null, Convert.ChangeType(cmds[1], field.FieldType));
                             IsShow = false;
 
@@ -90,7 +91,7 @@ namespace SyvaNex.Unity
                         }
 
                         var prop = type.GetProperty(cmds[0]);
-                        if(prop != null)
+                        if(prop != null && cmds.Length > 1)
                         {
                             prop.SetValue(null, Convert.ChangeType(cmds[1], prop.PropertyType));
                             IsShow = false;

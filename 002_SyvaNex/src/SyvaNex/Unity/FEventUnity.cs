@@ -69,7 +69,7 @@ namespace SyvaNex.Unity
 
         public virtual void Dispose()
         {
-            mInternalEvent.Dispose();
+            mInternalEvent?.Dispose();
             // After Dispose, event calls on this object throw NullReferenceException and
             // IsDisposed reports true.
             mInternalEvent = null;

@@ -29,9 +29,11 @@ namespace SyvaNex.Unity
         private void Update()
         {
             // Walks backwards so RemoveAt(i) does not shift entries not yet visited; callbacks
-            // that add entries append past i and are first checked next frame.
+            // that add entries append past i and are first checked next frame. A callback that
+            // removes or clears entries can leave i past the end, which is skipped.
             for (int i = DelayRuns.Count - 1; i >= 0; --i)
             {
+                if (i >= DelayRuns.Count) continue;
                 Data itor = DelayRuns[i];
 
                 // Each entry keeps its own clock: realtimeSinceStartup keeps running when
