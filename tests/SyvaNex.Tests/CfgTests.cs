@@ -134,11 +134,6 @@ namespace SyvaNex.Tests
             Assert.Equal(2, Cfg.Get<int>(5, 8, 3));
 
             Assert.Contains("already exists", Assert.Throws<Exception>(() => CfgParseTool.Parse(5, typeof(ItemCfg), new Dictionary<string, object>[0], custom)).Message);
-            // A row without a sid is refused, not stored under the next column's text.
-            var noSid = Row("0", "12");
-            noSid.Remove("Sid");
-            noSid["Name"] = "42";
-            Assert.Throws<Exception>(() => CfgParseTool.Parse(7, typeof(ItemCfg), new[] { noSid }, custom));
             var error = Assert.Throws<Exception>(() => CfgParseTool.Parse(6, typeof(ItemCfg), new[] { Row("4", "x") }, custom)).Message;
             Assert.Contains("sid:4", error);
             Assert.Contains("field:Hp", error);

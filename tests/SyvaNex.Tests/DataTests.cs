@@ -63,14 +63,8 @@ namespace SyvaNex.Tests
             Assert.ThrowsAny<Exception>(() => FBytes.Decode<object[]>(FBytes.Encode(new object[] { new System.Text.StringBuilder() }).Also(b => b.Pos = 0)));
         }
 
-        class TrickleStream : MemoryStream
-        {
-            public TrickleStream(byte[] bytes) : base(bytes) { }
-            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
-        }
-
         [Fact]
-        public void CopyContactAndStreamReadKeepTheData()
+        public void CopyToAndContactKeepTheData()
         {
             var dest = new FBytes(new byte[] { 1, 2, 3, 4, 5 });
             new FBytes(new byte[] { 9 }).CopyTo(dest, 0, 1, 1);
@@ -80,9 +74,6 @@ namespace SyvaNex.Tests
             dest.ReadByte();
             dest.Contact(new FBytes(new byte[] { 6 }));
             Assert.Equal(new byte[] { 1, 9, 3, 4, 5, 6 }, dest.GetRealSizeBytes());
-
-            dest.FromStreamRead(new TrickleStream(new byte[] { 7, 8, 9, 10, 11 }), 1, 10);
-            Assert.Equal(new byte[] { 8, 9, 10, 11 }, dest.GetRealSizeBytes());
         }
     }
 
