@@ -134,7 +134,7 @@ namespace SyvaNex
             {
                 ///索引0存储的值为字段的个数
                 { 0, new int[fieldCount] }
-            }); ;
+            });
         }
 
 
@@ -437,11 +437,11 @@ namespace SyvaNex
             {
                 var enumItem = array.GetValue(i);
                 if (ignoreFields != null && ignoreFields.Contains((byte) enumItem)) continue;
-                FieldInfo fly = t.GetField(enumItem.ToString(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
-                if (fly == null) continue;
+                FieldInfo field = t.GetField(enumItem.ToString(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
+                if (field == null) continue;
                 var enumNum = (byte) enumItem;
-                object data = Cfg.TryGet(fly.FieldType, cfg, enumNum, sid);
-                fly.SetValue(obj, data);
+                object data = Cfg.TryGet(field.FieldType, cfg, enumNum, sid);
+                field.SetValue(obj, data);
             }
         }
 

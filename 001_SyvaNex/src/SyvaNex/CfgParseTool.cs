@@ -20,13 +20,13 @@ namespace SyvaNex
         {
             if (Cfg.Contains(cfgIndex)) throw new Exception($"config {cfgIndex}|{cfgType.Name} already exists");
             string[] fieldNames = null;
-            Type[] strList = null;
+            Type[] fieldTypes = null;
             foreach (var field in cfgType.GetFields())
             {
                 if (field.FieldType == typeof(Type[]))
                 {
                     // GetValue(null) only works for a static field.
-                    strList = (Type[]) field.GetValue(null);
+                    fieldTypes = (Type[]) field.GetValue(null);
                     break;
                 }
             }
@@ -38,8 +38,8 @@ namespace SyvaNex
                     break;
                 }
             }
-            if (fieldNames == null || strList == null) throw new Exception($"{cfgType} not found field type or field enum name info");
-            if (fieldNames.Length - 1 != strList.Length) throw new Exception($"{cfgType} field type and field enum name length discrepancy");
+            if (fieldNames == null || fieldTypes == null) throw new Exception($"{cfgType} not found field type or field enum name info");
+            if (fieldNames.Length - 1 != fieldTypes.Length) throw new Exception($"{cfgType} field type and field enum name length discrepancy");
             
             // The count is cast to byte, so the enum must have at most 255 members.
             Cfg.WriteCfgFieldCount(cfgIndex,(byte)fieldNames.Length);
@@ -53,7 +53,7 @@ namespace SyvaNex
                         
                         object value = v;
                         // Column 0 is the sid, read from a string; a row without one stays at sid 0,
-                        // which Write refuses. Later columns use strList[j - 1].
+                        // which Write refuses. Later columns use fieldTypes[j - 1].
                         if (j == 0)
                         {
                             sid = ((string) v).ToUInt();
@@ -61,18 +61,18 @@ namespace SyvaNex
                         }
                         else
                         {
-                            var strType = strList[j - 1];
+                            var fieldType = fieldTypes[j - 1];
                             try
                             {
                                 // A custom parser registered for the field's type takes precedence
                                 // over the built-in Parse.
-                                if (customParse != null && customParse.TryGetValue(strType, out var parse))
+                                if (customParse != null && customParse.TryGetValue(fieldType, out var parse))
                                 {
                                     value = parse(value);
                                 }
                                 else
                                 {
-                                    value = Parse(value, strType);
+                                    value = Parse(value, fieldType);
                                 }
                             }
                             catch (Exception e)
@@ -80,7 +80,7 @@ namespace SyvaNex
                                 throw new Exception($"yaml config parse error " +
                                     $"\ncfg:{cfgType}[{cfgIndex}]" +
                                     $"  sid:{sid}" +
-                                    $"  field:{fieldNames[j]}[{j}],[{strType}]" +
+                                    $"  field:{fieldNames[j]}[{j}],[{fieldType}]" +
                                     $"  \nvalue:{v}\n\n{e}");
                             }
                         }
@@ -159,21 +159,21 @@ namespace SyvaNex
             }
             else
             {
-                Type SType = obj.GetType();
+                Type objType = obj.GetType();
                 // A map for a plain target fills public or private instance fields by name, and
                 // keys with no matching field are ignored. The target is created with its
                 // parameterless constructor.
-                if (SType.IsGenericType && SType.GetGenericTypeDefinition().IsAssignableFrom(typeof(Dictionary<,>)))
+                if (objType.IsGenericType && objType.GetGenericTypeDefinition().IsAssignableFrom(typeof(Dictionary<,>)))
                 {
                     Dictionary<object, object> map = (Dictionary<object, object>) obj;
                     obj = Runtime.Instance(fieldType);
 
-                    SType = obj.GetType();
+                    objType = obj.GetType();
 
                     foreach (var item in map)
                     {
 
-                        FieldInfo field = SType.GetField((string) item.Key, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        FieldInfo field = objType.GetField((string) item.Key, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                         if (field != null)
                         {
                             field.SetValue(obj, Parse(item.Value, field.FieldType));

@@ -14,7 +14,6 @@ namespace SyvaNex
         /// 压缩方法
         public static byte[] CompressLZMA(byte[] bytes)
         {
-            var encoder = new Encoder();
             using (MemoryStream cacheOutMemory = new MemoryStream())
             using (MemoryStream cacheInMemory = new MemoryStream())
             {
@@ -90,7 +89,6 @@ namespace SyvaNex
 
         public static void UncompressLZMA(string inFile, string outFile = null)
         {
-            Decoder decoder = new Decoder();
             using (var cacheOutMemory = new MemoryStream())
             {
                 UncompressLZMA(inFile, cacheOutMemory);
@@ -132,7 +130,6 @@ namespace SyvaNex
         /// 解压
         public static byte[] UncompressLZMA(byte[] bytes)
         {
-            var decoder = new Decoder();
             using (MemoryStream cacheOutMemory = new MemoryStream())
             using (MemoryStream cacheInMemory = new MemoryStream())
             {

@@ -31,7 +31,7 @@ namespace SyvaNex {
         }
 
         public virtual t T<t>() where t : FEventParams {
-            return (t)(object)this;
+            return (t)this;
         }
 
         public static FEventParams Create(params object[] args) => Create<FEventParams>(args);

@@ -172,7 +172,7 @@ namespace SyvaNex
             // The receive thread closes on a disconnect too, so both callers take turns.
             lock (Locker)
             {
-                if (Sock == null || Sock == null) return;
+                if (Sock == null) return;
                 Debug.WriteLine(FUtils.StrFormat(new object[] { "FNetConnect Close > ", FUtils.GetDebugCallStack(int.MaxValue) }));
                 if (mThreadTimeout != null)
                 {

@@ -55,7 +55,7 @@ namespace SyvaNex
             /// <summary> 收数据长度 </summary>
             public int ReadedLength = 0;
             /// <summary> 读取总长度 </summary>
-            public int ReadMaxLength = 8;
+            public int ReadMaxLength = FNetConnect.PACKAGE_HEAD_LENGTH;
             /// <summary> 数据包指令 </summary>
             public ushort Cmd = 0;
             #endregion
@@ -162,8 +162,8 @@ namespace SyvaNex
         }
         public virtual FBytes PackagingSendBytes( ClientConnected client , FBytes bytes , ushort cmd )
         {
-            if( bytes == null ) bytes = new FBytes( 8 );
-            else bytes = new FBytes( bytes.Buffer , 0 , 8 , bytes.Length );
+            if( bytes == null ) bytes = new FBytes( FNetConnect.PACKAGE_HEAD_LENGTH );
+            else bytes = new FBytes( bytes.Buffer , 0 , FNetConnect.PACKAGE_HEAD_LENGTH , bytes.Length );
             int dataLen = bytes.Length;
             bytes.Write( cmd ); //写入指令
             bytes.Write( dataLen ); //写入指令体长度
@@ -284,7 +284,7 @@ namespace SyvaNex
                         DataHandler( client , new byte[0] , client.Cmd );
                         // 读取下一个数据包头
                         client.IsReadedHead = false;
-                        client.ReadMaxLength = 8;
+                        client.ReadMaxLength = FNetConnect.PACKAGE_HEAD_LENGTH;
                         client.DataBytes = null;
                         client.ReadedLength = 0;
                         client.Cmd = 0;
@@ -306,7 +306,7 @@ namespace SyvaNex
                     DataHandler( client , client.DataBytes , client.Cmd );
                     // 读取下一个数据包头
                     client.IsReadedHead = false;
-                    client.ReadMaxLength = 8;
+                    client.ReadMaxLength = FNetConnect.PACKAGE_HEAD_LENGTH;
                     client.DataBytes = null;
                     client.ReadedLength = 0;
                     client.Cmd = 0;

@@ -75,7 +75,7 @@ namespace SyvaNex
                                 foreach( KeyValuePair<uint , FNetSyncHandle> kvp in NetSyncHandles ) {
                                     if( kvp.Key == uid ) continue;
                                     bytes.Write( (byte)FNetSyncer.ENetSyncType.CreateSyncObj );
-                                    bytes.WriteInteger( (long)kvp.Key );
+                                    bytes.WriteInteger( kvp.Key );
                                     bytes.Write( kvp.Value.BindObj.GetType().FullName );
                                     Net.Send( e.Client.Id , FNetSyncer.NetSyncCmd , bytes );
                                     bytes.Reset( 0 );

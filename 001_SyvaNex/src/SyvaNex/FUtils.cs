@@ -137,22 +137,22 @@ namespace SyvaNex
         public static int ConverEncoding(string paths)
         {
             int count = 0;
-            string[] path = Directory.GetFiles(paths, "*", SearchOption.AllDirectories);
-            foreach (string t1 in path)
+            string[] files = Directory.GetFiles(paths, "*", SearchOption.AllDirectories);
+            foreach (string file in files)
             {
-                if ((Path.GetExtension(t1) != ".txt") && (Path.GetExtension(t1) != ".csv") && (Path.GetExtension(t1) != ".fcfg") && (Path.GetExtension(t1) != ".bytes"))
+                if ((Path.GetExtension(file) != ".txt") && (Path.GetExtension(file) != ".csv") && (Path.GetExtension(file) != ".fcfg") && (Path.GetExtension(file) != ".bytes"))
                 {
                     continue;
                 }
                 // The encoding is detected on this separate stream, which is closed before the
                 // whole file is read back as text.
-                FileStream fs = new FileStream(t1, FileMode.Open);
+                FileStream fs = new FileStream(file, FileMode.Open);
                 System.Text.Encoding ec = getEncoding(fs, System.Text.Encoding.Default);
                 fs.Close();
-                string str = File.ReadAllText(t1, ec);
-                File.Delete(t1);
+                string str = File.ReadAllText(file, ec);
+                File.Delete(file);
                 // new UTF8Encoding() writes no byte order mark.
-                File.WriteAllText(t1, str, new UTF8Encoding());
+                File.WriteAllText(file, str, new UTF8Encoding());
                 count++;
             }
             return count;
@@ -181,8 +181,7 @@ namespace SyvaNex
 
                 stream.Seek(0, SeekOrigin.Begin);
 
-                int nByte = stream.ReadByte();
-                byte1 = Convert.ToByte(nByte);
+                byte1 = Convert.ToByte(stream.ReadByte());
                 byte2 = Convert.ToByte(stream.ReadByte());
                 if (stream.Length >= 3L)
                 {
@@ -214,9 +213,9 @@ namespace SyvaNex
             // for valid UTF-8 sequences.
             if (result == defaultEncoding)
             {
-                byte[] buffer22 = new byte[stream.Length];
-                stream.Read(buffer22, 0, buffer22.Length);
-                if (isUtf8(buffer22))
+                byte[] buffer = new byte[stream.Length];
+                stream.Read(buffer, 0, buffer.Length);
+                if (isUtf8(buffer))
                 {
                     return System.Text.Encoding.UTF8;
                 }
@@ -241,7 +240,7 @@ namespace SyvaNex
             rawtextlen = rawtext.Length;
             for (i = 0; i < rawtextlen; i++)
             {
-                if ((rawtext[i] & (byte)0x7F) == rawtext[i])
+                if ((rawtext[i] & 0x7F) == rawtext[i])
                 {
                     asciibytes++;
                 }
@@ -290,7 +289,7 @@ namespace SyvaNex
             // This is the percentage of non-ASCII bytes that belong to valid sequences. For
             // example, 39 good out of 40 gives 97, which passes only because more than 30 bytes
             // are good. A score above 98 passes on its own.
-            score = (int)(100 * (((float)(goodbytes) / (float)(rawtextlen - asciibytes))));
+            score = (int)(100 * ((float)goodbytes / (rawtextlen - asciibytes)));
             if (score > 98)
             {
                 return score > 80;
