@@ -1,7 +1,7 @@
 using UnityEngine;
 
 [ExecuteInEditMode]
-public class FUIImageFlip : UnityEngine.MonoBehaviour
+public class FUIImageFlip : MonoBehaviour
 {
     void Awake()
     {

@@ -69,14 +69,14 @@ public class FUIProgress : FEventUnity
 
     public void UpdateForeground(float tweenTime)
     {
-        var _sizeDelta = IsHorizontal? new Vector2(mForegroundOldSize.x * mPercentage * Flip, mForegroundOldSize.y):
+        var sizeDelta = IsHorizontal? new Vector2(mForegroundOldSize.x * mPercentage * Flip, mForegroundOldSize.y):
                         new Vector2(mForegroundOldSize.x, mForegroundOldSize.y * mPercentage * Flip);
 
         // Exactly 0 sets the size directly. Any other time animates with DOTween.
         if (tweenTime == 0)
-            UI_Foreground.rectTransform.sizeDelta = _sizeDelta;
+            UI_Foreground.rectTransform.sizeDelta = sizeDelta;
         else
-            UI_Foreground.rectTransform.DOSizeDelta(_sizeDelta, tweenTime);
+            UI_Foreground.rectTransform.DOSizeDelta(sizeDelta, tweenTime);
     }
 
     public void UpdateText()
@@ -85,7 +85,7 @@ public class FUIProgress : FEventUnity
         string t = TextTemplete.Replace("$CurV", mCurValue.ToString());
         t = t.Replace("$MaxV", mMaxValue.ToString());
         // At most two decimals. For example, 1 of 3 gives "33.33".
-        t = t.Replace("$%", ((float)mCurValue / (float)mMaxValue * 100).ToString("0.##"));
+        t = t.Replace("$%", ((float)mCurValue / mMaxValue * 100).ToString("0.##"));
         UI_Text.text = t;
     }
 }

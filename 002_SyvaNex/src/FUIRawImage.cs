@@ -18,8 +18,8 @@ public class FUIRawImage : RawImage
                 texture = cacheData.Get<Texture>();
 
                 // The callback runs only when a non-null call was passed.
-                if (args[0] != null && null != args[0] as Callback<FUIRawImage, object>) {
-                    ((Callback<FUIRawImage, object>)args[0])(this, args[1]);
+                if (args[0] is Callback<FUIRawImage, object> callback) {
+                    callback(this, args[1]);
                 }
             },
             new object[] { call, arg }

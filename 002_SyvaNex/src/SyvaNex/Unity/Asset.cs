@@ -229,8 +229,8 @@ namespace SyvaNex.Unity
                 // Destroyed Unity objects compare equal to null even though the C# reference still
                 // exists.
                 if (refObj == null || refObj.Equals(null)) return true;
-                IDisposableEx wLink = refObj as IDisposableEx;
-                if (wLink != null && wLink.IsDisposed) return true;
+                IDisposableEx disposable = refObj as IDisposableEx;
+                if (disposable != null && disposable.IsDisposed) return true;
                 return false;
             });
         }
@@ -322,7 +322,7 @@ namespace SyvaNex.Unity
             // The update directory takes precedence over the built-in one.
             string path = Path.Combine(Asset.UPDATE_RES_DIR, AssetRelativePath);
             if (!File.Exists(path))
-                path = Path.Combine(Asset.INTERNAL_DIR, AssetRelativePath); ;
+                path = Path.Combine(Asset.INTERNAL_DIR, AssetRelativePath);
             Asset.Inst.StartCoroutine(LoadCompressAsset(path, outPath));
         }
 

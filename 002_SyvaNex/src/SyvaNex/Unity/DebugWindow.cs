@@ -67,12 +67,12 @@ namespace SyvaNex.Unity
                     if(type != null)
                     {
                         var cmds = CmdStr.Substring(index + 1).Split(' ');
-                        var meth = type.GetMethod(cmds[0]);
-                        if(meth != null)
+                        var method = type.GetMethod(cmds[0]);
+                        if(method != null)
                         {
                             // Only the first word after the member name is passed, so methods must
                             // take zero or one string parameter.
-                            meth.Invoke(null, cmds.Length > 1 ? new object[] { cmds[1] } : null);
+                            method.Invoke(null, cmds.Length > 1 ? new object[] { cmds[1] } : null);
                             IsShow = false;
 
                             return;

@@ -43,12 +43,12 @@ namespace SyvaNex.Unity
             if (View != null)
             {
                 GameObject gobj = new GameObject(View.Name);
-                BaseMainWindow r = (BaseMainWindow)gobj.AddComponent(View);
-                r.Module = this;
+                BaseMainWindow view = (BaseMainWindow)gobj.AddComponent(View);
+                view.Module = this;
 
-                ViewShowing = r;
+                ViewShowing = view;
 
-                return r;
+                return view;
             }
             else throw new Exception("not found module view type " + View);
         }

@@ -53,12 +53,11 @@ namespace SyvaNex.Unity
         /// result is the manifest key that Asset takes, relative to its folders: "Images/icon",
         /// then EXTENSION.
         /// </summary>
-        public static string Get(Paths.EType type, params string[] names)
+        public static string Get(EType type, params string[] names)
         {
-            bool bDev = FUniMain.Inst.IsDev;
             string p = inst.PathTypes[(int)type];
             p += string.Join("/", names);
-            if (!bDev) p += Paths.EXTENSION;
+            if (!FUniMain.Inst.IsDev) p += EXTENSION;
             return p;
         }
     }

@@ -63,7 +63,7 @@ namespace SyvaNex.Unity
             else if (Directory.GetFiles(BaseDirectory).Length >= MaxLogCount)
                 FIO.DelOldestFile(BaseDirectory);
 
-            CreateFileSteam();
+            CreateFileStream();
 
             // 监听所有日志
             UnityEngine.Application.logMessageReceivedThreaded += OnLogHandler;
@@ -86,7 +86,7 @@ namespace SyvaNex.Unity
             Write(logLevel, condition + "\n" + stackTrace);
         }
 
-        private static void CreateFileSteam()
+        private static void CreateFileStream()
         {
             // One file per level for the current date; reopening on the same day appends because
             // of the Seek to the end.
@@ -165,7 +165,7 @@ namespace SyvaNex.Unity
             }
 
             FIO.ClearDir(BaseDirectory);
-            CreateFileSteam();
+            CreateFileStream();
         }
 
 		/// <summary>
@@ -178,15 +178,15 @@ namespace SyvaNex.Unity
             string levelStr = level.ToString();
             // Searches subdirectories too; the "FLog" + level suffix keeps only files of the
             // requested level.
-            string[] log_all = Directory.GetFiles(BaseDirectory, "*", SearchOption.AllDirectories);
+            string[] allLogs = Directory.GetFiles(BaseDirectory, "*", SearchOption.AllDirectories);
 
             // Initial capacity assumes the files split evenly across the three levels.
-            List<string> logs = new List<string>(log_all.Length / 3);
-            for (int i=0; i<log_all.Length; ++i)
+            List<string> logs = new List<string>(allLogs.Length / 3);
+            for (int i=0; i<allLogs.Length; ++i)
             {
-                if (log_all[i].EndsWith("FLog" + levelStr))
+                if (allLogs[i].EndsWith("FLog" + levelStr))
                 {
-                    logs.Add(log_all[i]);
+                    logs.Add(allLogs[i]);
                 }
             }
 
